@@ -1,0 +1,5 @@
+using Ralnovia.Core.Seams;
+
+namespace Ralnovia.Platform.Clipboard;
+
+public enum OwnWriteKind { Copy, Transient }

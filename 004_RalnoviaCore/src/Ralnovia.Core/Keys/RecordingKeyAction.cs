@@ -1,0 +1,11 @@
+namespace Ralnovia.Core.Keys;
+
+/// <summary>
+/// What a key pressed during a recording asks for.
+/// </summary>
+public enum RecordingKeyAction
+{
+    None,
+    Commit,
+    Cancel,
+}
