@@ -12,4 +12,5 @@ public enum RecordingStopReason
     AudioLimitReached,
     FileSizeLimitReached,
     ForcedStop,
+    None,
 }

@@ -48,7 +48,7 @@ public sealed class VoiceKeyController
     {
         Log.Info($"keys: combination for {slot}");
         var mode = ModeOf(slot);
-        if (_settings.PressOf(slot) != PressStyle.PushToTalk)
+        if (_settings.PressOf(slot) != RecordPress.Hold)
         {
             _coordinator.Press(mode, handsFree: true);
             return;
@@ -61,7 +61,7 @@ public sealed class VoiceKeyController
 
     public void ComboReleased(RecordSlot slot, double now)
     {
-        if (_settings.PressOf(slot) != PressStyle.PushToTalk) return;
+        if (_settings.PressOf(slot) != RecordPress.Hold) return;
         if (!_pushToTalkPressedAt.HasValue) return;
         var since = _pushToTalkPressedAt.Value;
         _pushToTalkPressedAt = null;

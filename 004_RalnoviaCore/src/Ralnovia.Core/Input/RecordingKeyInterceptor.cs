@@ -2,7 +2,7 @@ namespace Ralnovia.Core.Keys;
 
 /// <summary>
 /// The outcome of one key transition: whether to suppress it, and the recording
-/// action (<see cref="RecordingKeyAction.Enter" /> or <see cref="RecordingKeyAction.Cancel" />)
+/// action (<see cref="RecordingKeyAction.Commit" /> or <see cref="RecordingKeyAction.Cancel" />)
 /// it newly requests, if any.
 /// </summary>
 public readonly record struct InterceptDecision(bool Swallow, RecordingKeyAction Action);
@@ -108,6 +108,6 @@ public sealed class RecordingKeyInterceptor
         _consumed |= bit;
         if (_hasFired) return new InterceptDecision(true, RecordingKeyAction.None);
         _hasFired = true;
-        return new InterceptDecision(true, bit == BitEscape ? RecordingKeyAction.Cancel : RecordingKeyAction.Enter);
+        return new InterceptDecision(true, bit == BitEscape ? RecordingKeyAction.Cancel : RecordingKeyAction.Commit);
     }
 }

@@ -1,3 +1,6 @@
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace Ralnovia.Core.Seams;
 
 // Language and vocabulary travel per request, so both are read fresh for every transcription
@@ -23,4 +26,12 @@ public interface IDictationFeedback
 
     // A transient end-of-session message
     void Flash(string key);
+}
+
+/// <summary>
+/// Speech recognition engine seam: transcribes one request.
+/// </summary>
+public interface IRecognitionEngine
+{
+    Task<string> TranscribeAsync(RecognitionRequest request, CancellationToken cancellation);
 }

@@ -1,4 +1,6 @@
-namespace Ralnovia.Core.Text;
+using Ralnovia.Core.Text;
+
+namespace Ralnovia.Core.Recognition;
 
 /// <summary>Universal post-recognition filtering. Whisper emits synthetic
 /// annotations (blank audio, sound effects, music) and silence hallucinations

@@ -427,8 +427,8 @@ public sealed class DictationCoordinator
             preparing = _preparing;
         }
         Log.Info("dictation: hands-free now, showing the words");
-        if (preparing) _feedback.Preparing(showsLiveText: true);
-        else _feedback.Listening(showsLiveText: true);
+        if (preparing) _feedback.Preparing(liveText: true);
+        else _feedback.Listening(liveText: true);
         StartPreview(session);
     }
 

@@ -17,7 +17,7 @@ public static class LocalSpeechProtocol
     public static bool IsValidPipeName(string name)
         => name.StartsWith(PipePrefix, StringComparison.Ordinal) && Guid.TryParseExact(name[PipePrefix.Length..], "N", out _);
 
-    public static async Task<LocalSpeechFrame> ReadAsync(Stream stream, CancellationToken cancellation)
+    public static async Task<LocalSpeechFrame> ReadAsync(this Stream stream, CancellationToken cancellation = default)
     {
         var header = new byte[5];
         await stream.ReadExactlyAsync(header, cancellation).ConfigureAwait(false);
@@ -29,7 +29,7 @@ public static class LocalSpeechProtocol
         return new(kind, payload);
     }
 
-    public static async Task WriteAsync(Stream stream, LocalSpeechPacket kind, byte[] payload, CancellationToken cancellation)
+    public static async Task WriteAsync(this Stream stream, LocalSpeechPacket kind, byte[] payload, CancellationToken cancellation = default)
     {
         if (!Enum.IsDefined(kind) || payload.Length > MaximumPayloadBytes) throw new InvalidDataException("Invalid local speech frame");
         var header = new byte[5];
@@ -39,9 +39,9 @@ public static class LocalSpeechProtocol
         await stream.WriteAsync(payload, cancellation).ConfigureAwait(false);
     }
 
-    public static Task WriteJsonAsync<T>(Stream stream, LocalSpeechPacket kind, T message, CancellationToken cancellation)
+    public static Task WriteJsonAsync<T>(this Stream stream, LocalSpeechPacket kind, T message, CancellationToken cancellation = default)
         => WriteAsync(stream, kind, JsonSerializer.SerializeToUtf8Bytes(message), cancellation);
-    public static T Json<T>(LocalSpeechFrame frame) where T : class => JsonSerializer.Deserialize<T>(frame.Payload) ?? throw new InvalidDataException("Missing local speech message");
+    public static T Json<T>(this LocalSpeechFrame frame) where T : class => JsonSerializer.Deserialize<T>(frame.Payload) ?? throw new InvalidDataException("Missing local speech message");
     public static byte[] Pcm(short[] samples, int count)
     {
         if (count < 0 || count > samples.Length || count > MaximumAudioSamples) throw new InvalidDataException("Invalid PCM frame length");
