@@ -2,4 +2,4 @@ using Ralnovia.Core.Seams;
 
 namespace Ralnovia.Platform.Clipboard;
 
-public enum OwnWriteKind { Copy, Transient }
+public enum OwnWriteKind { Copy, Transient, Permanent }

@@ -169,7 +169,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
         _identity = identity;
         LastLoadMilliseconds = ready.LoadMilliseconds;
         LastLoad = ready;
-        Core.Logging.Log.Info(FormattableString.Invariant(
+        Core.Logging.Log.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"local recognition ready: load_ms={ready.LoadMilliseconds:F1} " +
             $"protocol={ready.Version}"));
 
@@ -404,7 +404,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
                     startDeadline.CancelAfter(TimeSpan.FromSeconds(5));
                     var accepted = await connection.Pipe.ReadAsync(startDeadline.Token)
                         .ConfigureAwait(false);
-                    if (accepted.Kind != LocalSpeechPacket.WorkerStarted ||
+                    if (accepted.Kind != LocalSpeechPacket.Started ||
                         accepted.Json<LocalSpeechText>().Recording != id)
                         throw Failure(accepted);
                 }
@@ -469,7 +469,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
                                 var ack = await connection.Pipe.ReadAsync(
                                         startDeadline.Token)
                                     .ConfigureAwait(false);
-                                if (ack.Kind != LocalSpeechPacket.WorkerStopped ||
+                                if (ack.Kind != LocalSpeechPacket.Canceled ||
                                     ack.Json<LocalSpeechText>().Recording != id)
                                     throw new InvalidDataException(
                                         "Local cancellation was not acknowledged");
@@ -539,7 +539,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
                     if (!Volatile.Read(ref _cancelRequested)) return result;
                     continue;
                 }
-                if (frame.Kind == LocalSpeechPacket.WorkerStopped)
+                if (frame.Kind == LocalSpeechPacket.Canceled)
                 {
                     if (!Volatile.Read(ref _cancelRequested) || frame.Json<LocalSpeechText>().Recording != id)
                         throw new InvalidDataException("Stale local speech cancellation");
@@ -563,7 +563,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
             {
                 var final = await _run.ConfigureAwait(false);
                 cancellation.ThrowIfCancellationRequested();
-                Log.Info(FormattableString.Invariant(
+                Log.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"local recognition: stop_ms={clock.Elapsed.TotalMilliseconds:F1} " +
                     $"online_ms={final.OnlineMilliseconds:F1} " +
                     $"correction_ms={final.CorrectionMilliseconds:F1} accepted={final.CorrectionsAccepted} " +
