@@ -493,7 +493,7 @@ public sealed class HistoryStore
 
         // Evict the oldest unpinned rows first: walk forward from the front,
         // skipping pinned rows, until the cap is satisfied.
-        var overflow = _entries.Count - MaxCount;
+        var overflow = _entries.Count(e => !e.IsPinned) - MaxCount;
         for (var i = 0; overflow > 0 && i < _entries.Count;)
         {
             if (_entries[i].IsPinned) { i++; continue; }   // pinned rows: exempt from both caps
