@@ -150,10 +150,10 @@ internal sealed class KeyMenu
     private string MenuName(SingleKey key) => key switch
     {
         SingleKey.Control => _l.L("dictation.settings.hotkeys.key.control"),
-        SingleKey.Option => _l.L("dictation.settings.hotkeys.key.option"),
+        SingleKey.Alt => _l.L("dictation.settings.hotkeys.key.option"),
         SingleKey.Shift => _l.L("dictation.settings.hotkeys.key.shift"),
-        SingleKey.RightControl => _l.L("windows.settings.key.menu.right_ctrl"),
-        SingleKey.LeftControl => _l.L("windows.settings.key.menu.left_ctrl"),
+        SingleKey.RightCtrl => _l.L("windows.settings.key.menu.right_ctrl"),
+        SingleKey.LeftCtrl => _l.L("windows.settings.key.menu.left_ctrl"),
         SingleKey.RightShift => _l.L("windows.settings.key.menu.right_shift"),
         SingleKey.LeftShift => _l.L("windows.settings.key.menu.left_shift"),
         _ => _l.L("windows.settings.key.menu.right_alt"),
@@ -166,10 +166,10 @@ internal sealed class KeyMenu
             switch (key)
             {
                 case SingleKey.Control: return _l.L("windows.key.control");
-                case SingleKey.Option: return _l.L("windows.key.option");
+                case SingleKey.Alt: return _l.L("windows.key.option");
                 case SingleKey.Shift: return _l.L("windows.key.shift");
-                case SingleKey.RightControl: return _l.L("windows.key.right_ctrl");
-                case SingleKey.LeftControl: return _l.L("windows.key.left_ctrl");
+                case SingleKey.RightCtrl: return _l.L("windows.key.right_ctrl");
+                case SingleKey.LeftCtrl: return _l.L("windows.key.left_ctrl");
                 case SingleKey.RightShift: return _l.L("windows.key.right_shift");
                 case SingleKey.LeftShift: return _l.L("windows.key.left_shift");
                 case SingleKey.RightAlt: return _l.L("windows.key.right_alt");
@@ -363,11 +363,11 @@ internal sealed class KeyMenu
         if ((System.Windows.Input.Keyboard.Modifiers & WinModifiers.Control) != 0)
             mask |= KeyModifiers.Control;
         if ((System.Windows.Input.Keyboard.Modifiers & WinModifiers.Alt) != 0)
-            mask |= KeyModifiers.Option;
+            mask |= KeyModifiers.Alt;
         if ((System.Windows.Input.Keyboard.Modifiers & WinModifiers.Shift) != 0)
             mask |= KeyModifiers.Shift;
         if ((System.Windows.Input.Keyboard.Modifiers & WinModifiers.Windows) != 0)
-            mask |= KeyModifiers.Command;
+            mask |= KeyModifiers.Win;
 
         var saved = KeySpec.Format(new KeyCombo(System.Windows.Input.KeyInterop.VirtualKeyFromKey(physical), mask));
         if (saved == null)

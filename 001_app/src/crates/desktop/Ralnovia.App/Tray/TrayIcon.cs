@@ -1,3 +1,5 @@
+using System.IO;
+using System.Windows.Forms;
 using Ralnovia.Core.Localization;
 using Ralnovia.Core.Seams;
 
