@@ -174,7 +174,7 @@ public static class TranscriptReconciler
         return true;
     }
 
-    static bool EndsSentence(string text)
+    internal static bool EndsSentence(string text)
     {
         if (EndsInWonder(text))
             return true;
