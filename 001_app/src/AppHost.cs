@@ -31,7 +31,7 @@ using Ralnovia.Platform;
 using Ralnovia.Platform.Audio;
 using Ralnovia.Platform.Clipboard;
 using Ralnovia.Platform.Input;
-using Ralnovia.Platform.Win32;
+using Ralnovia.Platform.Recognition;
 
 namespace Ralnovia.App;
 
@@ -224,7 +224,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
             _coordinator = new DictationCoordinator(_settings, _paths, _capture, _router,
                 _paste, _paste, _foreground, cues, _hud, this, _input,
                 text => _clipboard.WriteText(text, OwnWriteKind.Permanent));
-            _coordinator.UsesUnicodeTyping = () => StrategyForForeground() == PasteStrategy.RawText;
+            _coordinator.UsesUnicodeTyping = () => StrategyForForeground() == PasteStrategy.Unicode;
 
             var marker = Path.Combine(_paths.Root, "output-mute.pending");
             WindowsOutputMute.RecoverLeftover(marker);
@@ -297,27 +297,27 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
             else if (id >= HotkeySlotBase)
             {
                 _pump.Post(new KeyEvent(KeyEventKind.ComboPressed, time,
-                    (RecordSlot)(id - HotkeySlotBase), ModifierKey.None, false));
+                    (RecordSlot)(id - HotkeySlotBase), ModifierKey.LeftCtrl, false));
             }
         };
         _input.HotkeyReleased += id =>
         {
             if (id >= HotkeySlotBase)
                 _pump.Post(new KeyEvent(KeyEventKind.ComboReleased, KeyEventPump.DefaultClock(),
-                    (RecordSlot)(id - HotkeySlotBase), ModifierKey.None, false));
+                    (RecordSlot)(id - HotkeySlotBase), ModifierKey.LeftCtrl, false));
         };
         _input.ModifierEdge += (modifier, isDown) => _pump.Post(
             new KeyEvent(KeyEventKind.ModifierEdge, KeyEventPump.DefaultClock(),
-                RecordSlot.Hold, modifier, isDown));
+                RecordSlot.VoiceHold, modifier, isDown));
         _input.OtherKeyDown += () => _pump.Post(
-            new KeyEvent(KeyEventKind.OtherInput, KeyEventPump.DefaultClock(),
-                RecordSlot.Hold, ModifierKey.None, false));
+            new KeyEvent(KeyEventKind.OtherKeyDown, KeyEventPump.DefaultClock(),
+                RecordSlot.VoiceHold, ModifierKey.LeftCtrl, false));
         _input.PointerEvent += () => _pump.Post(
             new KeyEvent(KeyEventKind.Pointer, KeyEventPump.DefaultClock(),
-                RecordSlot.Hold, ModifierKey.None, false));
+                RecordSlot.VoiceHold, ModifierKey.LeftCtrl, false));
         _input.RecordingKey += action => _pump.Post(new KeyEvent(
             action == RecordingKeyAction.Cancel ? KeyEventKind.CancelKey : KeyEventKind.CommitKey,
-            KeyEventPump.DefaultClock(), RecordSlot.Hold, ModifierKey.None, false));
+            KeyEventPump.DefaultClock(), RecordSlot.VoiceHold, ModifierKey.LeftCtrl, false));
     }
 
     private void HandleDirectKey(KeyEvent keyEvent)
@@ -587,11 +587,11 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
                 await Task.Delay(150).ConfigureAwait(false);
                 var target = _foreground.Current();
                 if (target == InsertionTargetKind.Elevated) { _hud.Flash("windows.flash.elevatedTarget"); return; }
-                if (target != InsertionTargetKind.Editable) return;
+                if (target != InsertionTargetKind.External) return;
                 switch (StrategyForForeground())
                 {
                     case PasteStrategy.ShiftInsert: KeyboardSynthesis.PostShiftInsert(); break;
-                    case PasteStrategy.LegacyCtrlV: break;
+                    case PasteStrategy.CopyOnly: break;
                     default: KeyboardSynthesis.PostCtrlV(); break;
                 }
             }
@@ -617,7 +617,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
     {
         var latest = _history!.Snapshot().FirstOrDefault(entry => entry.IsDictation && entry.Text != null);
         if (latest?.Text is not string text) { _hud.Flash("dictation.pasteLast.none"); return; }
-        if (_foreground.Current() != InsertionTargetKind.Editable)
+        if (_foreground.Current() != InsertionTargetKind.External)
         {
             _clipboard.WriteText(text, OwnWriteKind.Permanent);
             _hud.Flash("dictation.pasteLast.copied");
@@ -727,7 +727,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
             if (_settings.RecognitionEngine == "local_streaming")
             {
                 await LocalJapaneseModels.InstallAsync(downloader, LocalModelsDirectory,
-                    progress).ConfigureAwait(false);
+                    progress, _closing.Token).ConfigureAwait(false);
                 if (_settings.RecognitionEngine == "local_streaming"
                     && _localSpeech != null)
                     await _localSpeech.PrewarmAsync().ConfigureAwait(false);
@@ -741,12 +741,12 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
             if (!chosen.IsCompleteAt(Path.Combine(_paths.Models, chosen.FileName)))
             {
                 Log.Info("downloading the model " + chosen.FileName);
-                await downloader.DownloadAsync(chosen, _paths.Models, progress)
+                await downloader.DownloadAsync(chosen, _paths.Models, progress, _closing.Token)
                     .ConfigureAwait(false);
             }
             if (!ModelCatalog.Vad.IsCompleteAt(Path.Combine(_paths.Models, ModelCatalog.Vad.FileName)))
             {
-                await downloader.DownloadAsync(ModelCatalog.Vad, _paths.Models, null)
+                await downloader.DownloadAsync(ModelCatalog.Vad, _paths.Models, null, _closing.Token)
                     .ConfigureAwait(false);
             }
             // Only fetched when the preview is turned on.
@@ -754,7 +754,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
                 && ResolvePreviewModelPath() == null)
             {
                 Log.Info("downloading the preview model " + ModelCatalog.Small.FileName);
-                await downloader.DownloadAsync(ModelCatalog.Small, _paths.Models, progress)
+                await downloader.DownloadAsync(ModelCatalog.Small, _paths.Models, progress, _closing.Token)
                     .ConfigureAwait(false);
             }
 
