@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace Ralnovia.Platform.Interop;
 
 // The user32/kernel32 calls of the platform classes.
-internal static class NativeMethods
+internal static partial class NativeMethods
 {
     // clipboard
 

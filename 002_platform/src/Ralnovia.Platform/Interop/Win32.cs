@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace Ralnovia.Platform.Interop;
 
 // Win32 constants and structures, with their values from the Windows headers.
-internal static class Win32
+internal static partial class Win32
 {
     // standard clipboard formats (winuser.h)
     public const uint CfBitmap = 2;
