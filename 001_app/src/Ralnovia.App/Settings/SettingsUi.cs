@@ -24,15 +24,18 @@ internal static class SettingsUi
     public static int Ask(Window? owner, string title, string body, params string[] buttons)
     {
         var chosen = -1;
+        // Only a window already on screen can own the dialog; one without an owner keeps a
+        // taskbar button, so a modal dialog is never left where nothing can reach it.
+        var shown = owner is { IsLoaded: true } ? owner : null;
         var dialog = new Window
         {
             Title = title,
-            Owner = owner is { IsLoaded: true } ? owner : null,
-            WindowStartupLocation = owner is { IsLoaded: true }
+            Owner = shown,
+            WindowStartupLocation = shown != null
                 ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             SizeToContent = SizeToContent.WidthAndHeight,
             ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = owner == null,
+            ShowInTaskbar = shown == null,
             MaxWidth = 480,
         };
         var row = new StackPanel
