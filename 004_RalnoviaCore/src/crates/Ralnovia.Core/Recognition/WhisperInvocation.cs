@@ -61,13 +61,13 @@ public static class WhisperInvocation
     private const double ShortAudioTailSeconds = 3;
 
     /// <summary>Encoder window in frames: the duration plus a three-second tail, rounded up to a
-    /// multiple of 64 and at least 448. Null (full window) for an unknown or non-positive
-    /// duration, or one of 27 seconds or more.</summary>
+    /// multiple of 64, at least 448 and at most the model's 1500 (whisper refuses more). Null (full
+    /// window) for an unknown or non-positive duration, or one of 27 seconds or more.</summary>
     public static int? AudioContext(double? durationSeconds)
     {
         if (durationSeconds is not { } seconds || seconds <= 0 || seconds >= 27) return null;
         var exact = (int)Math.Ceiling((seconds + ShortAudioTailSeconds) * FramesPerSecond);
-        return Math.Max(448, (exact + 63) / 64 * 64);
+        return Math.Min(1500, Math.Max(448, (exact + 63) / 64 * 64));
     }
 
     /// <summary>Timeout scaled by recording length; 600 s when the length is unknown.</summary>
