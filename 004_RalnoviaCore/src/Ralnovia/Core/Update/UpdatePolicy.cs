@@ -39,7 +39,7 @@ public static class UpdatePolicy
         {
             return null;
         }
-        var due = lastCheck is { } at && at >= launchedAt && at <= now
+        var due = lastCheck is { } at && at <= now
             ? at + TimeSpan.FromHours(intervalHours)
             : launchedAt + FirstCheckDelay;
         return due - now;
