@@ -238,6 +238,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
                 if (phase.Kind == DictationPhaseKind.Idle)
                     OnUi(() =>
                     {
+                        _tray.SetTooltip("Ralnovia");
                         if (_settings.RecognitionEngine != "local_streaming"
                             && (_localSpeech?.IsWarm == true))
                             RequestRecognitionResources(force: true);

@@ -163,6 +163,7 @@ public class GestureTests
     [InlineData("0 RS+, .05 LA+, .06 LA-, .1 RS-, .15 RS+, .2 RS-", "")]
     [InlineData("0 RS+, .4 RS-, .5 RS+, .55 RS-", "")]
     [InlineData("0 LS+, .05 LS-, .15 RS+, .2 RS-", "")]
+    [InlineData("0 LA+, .05 RC+, .1 RC-, .15 RC+, .2 RC-, .3 LA-", "")]
     // Holding alone past the threshold: the tick or the release settles it; auto-repeat is no new press.
     [InlineData("0 RC+, .29 T, .3 T, .9 RC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
     [InlineData("0 LC+, .1 LC+, .2 LC+, .4 LC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
@@ -173,6 +174,7 @@ public class GestureTests
     [InlineData("0 RC+, .5 P, .6 RC-", "HoldBegan VoiceHold; HoldInterrupted VoiceHold")]
     [InlineData("0 LC+, .1 K, .6 T, .7 LC-", "")]
     [InlineData("0 LC+, .1 LS+, .2 LS-, .6 T, .7 LC-", "")]
+    [InlineData("0 LA+, .1 LC+, .6 T, .7 LC-", "")]
     // Another modifier alone does not end a hold.
     [InlineData("0 LC+, .4 LS+, .45 LS-, .5 LC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
     public void RecognizerRules(string script, string expected) => Assert.Equal(expected, Play(script));

@@ -45,6 +45,8 @@ public class RecordingRulesTests
 
         Assert.Equal(new TranscriptPostProcessPlan(true, true, false), TranscriptPostProcessPlan.Plan(DictationMode.Translate, RecordingStopReason.SilenceAfterSpeech));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, false), TranscriptPostProcessPlan.Plan(DictationMode.Fast, RecordingStopReason.SilenceAfterSpeech));
+        // A key stop is a finished phrase too.
+        Assert.Equal(TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.SilenceAfterSpeech), TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.Manual));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, true), TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.ForcedStop));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, false), TranscriptPostProcessPlan.Plan(DictationMode.Fast, RecordingStopReason.ForcedStop));
 

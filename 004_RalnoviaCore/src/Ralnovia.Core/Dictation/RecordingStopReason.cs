@@ -12,5 +12,4 @@ public enum RecordingStopReason
     AudioLimitReached,
     FileSizeLimitReached,
     ForcedStop,
-    None,
 }

@@ -40,6 +40,9 @@ public sealed class GestureRecognizer
     private double _pressedAt;
     private bool _alone;
 
+    // Every modifier down now, bound or not.
+    private readonly HashSet<ModifierKey> _down = [];
+
     // The hold that began and has not ended yet.
     private GestureBinding? _holding;
 
@@ -67,6 +70,9 @@ public sealed class GestureRecognizer
     public void ModifierEdge(ModifierKey modifier, bool isDown, double time, List<GestureAction> actions)
     {
         Settle(time, actions);
+        var othersDown = _down.Any(key => key != modifier);
+        if (isDown) _down.Add(modifier);
+        else _down.Remove(modifier);
         if (_pressed is { } pressed)
         {
             if (pressed != modifier)
@@ -91,7 +97,7 @@ public sealed class GestureRecognizer
 
         _pressed = modifier;
         _pressedAt = time;
-        _alone = true;
+        _alone = !othersDown;
         if (_tapped != modifier || time - _tappedAt > DoublePressInterval) _tapped = null;
     }
 
