@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -10,6 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Ralnovia.Core.Hud;
+using Ralnovia.Platform.Input;
 using Forms = System.Windows.Forms;
 
 namespace Ralnovia.App.Hud;
@@ -142,16 +142,6 @@ public sealed class WordsOverlay
 
     // ---- 録音中表示の窓（HudWindow の小窓も使う） -----------------------------------------
 
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
-    private const int WS_EX_NOACTIVATE = 0x08000000;
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
-    private static extern int GetWindowLong(nint hWnd, int nIndex);
-
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
-    private static extern int SetWindowLong(nint hWnd, int nIndex, int dwNewLong);
-
     /// <summary>枠なし・透明・最前面で、出しても押してもアクティブにならない窓。</summary>
     internal static Window NewWindow(UIElement content)
     {
@@ -167,12 +157,7 @@ public sealed class WordsOverlay
             ResizeMode = ResizeMode.NoResize,
             Content = content,
         };
-        window.SourceInitialized += (_, _) =>
-        {
-            var handle = new WindowInteropHelper(window).Handle;
-            SetWindowLong(handle, GWL_EXSTYLE,
-                GetWindowLong(handle, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
-        };
+        window.SourceInitialized += (_, _) => WindowHelpers.NeverActivate(new WindowInteropHelper(window).Handle);
         return window;
     }
 

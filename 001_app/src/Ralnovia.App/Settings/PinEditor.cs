@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Ralnovia.Core.Clipboard;
 using Ralnovia.Core.Localization;
 
 namespace Ralnovia.App.Settings;
@@ -69,8 +70,8 @@ internal sealed class PinEditor : Window
         Loaded += (_, _) => (adding ? _body : _name).Focus();
     }
 
-    /// <summary>The pin's text as edited; null for a pin whose body is not text.</summary>
-    public string? Body => _bodyEditable ? _body.Text : null;
+    /// <summary>The pin's text as edited, with the store's line endings; null for a pin whose body is not text.</summary>
+    public string? Body => _bodyEditable ? LineEndings.ToStore(_body.Text) : null;
 
     /// <summary>The name as typed, trimmed; empty for no name.</summary>
     public string NameText => _name.Text.Trim();

@@ -197,6 +197,11 @@ internal sealed class PinsPane
         stackPanel2.Children.Add(SettingsUi.Card(grid2, grid, stackPanel));
         View = stackPanel2;
         Fill();
+
+        // History can change under the pane (the popup pins and unpins): a shown pane follows it.
+        Action changed = () => View.Dispatcher.BeginInvoke(Fill);
+        stackPanel2.Loaded += (_, _) => { _history.Changed += changed; Fill(); };
+        stackPanel2.Unloaded += (_, _) => _history.Changed -= changed;
     }
 
     public UIElement View { get; }

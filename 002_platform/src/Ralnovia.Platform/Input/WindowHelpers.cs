@@ -9,6 +9,11 @@ public static class WindowHelpers
 {
     public static nint Foreground() => NativeMethods.GetForegroundWindow();
 
+    // A window that showing or clicking never activates, with no taskbar or Alt+Tab entry (the HUD's).
+    public static void NeverActivate(nint window) =>
+        NativeMethods.SetWindowLongW(window, Win32.GwlExStyle,
+            NativeMethods.GetWindowLongW(window, Win32.GwlExStyle) | Win32.WsExNoActivate | Win32.WsExToolWindow);
+
     // This process is in front (the popup was), so SetForegroundWindow is allowed; should it
     // still be refused, the calling thread joins the input of the window in front and tries again.
     public static void Restore(nint window)

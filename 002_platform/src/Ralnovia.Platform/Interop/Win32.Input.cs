@@ -45,6 +45,12 @@ internal static partial class Win32
     public const ushort VkLMenu = 0xA4;
     public const ushort VkRMenu = 0xA5;
 
+    // GetWindowLong / SetWindowLong: the extended style, and the styles of a window that is
+    // never activated and has no taskbar button
+    public const int GwlExStyle = -20;
+    public const int WsExToolWindow = 0x00000080;
+    public const int WsExNoActivate = 0x08000000;
+
     // MapVirtualKeyEx: virtual key to scan code
     public const uint MapvkVkToVsc = 0;
 

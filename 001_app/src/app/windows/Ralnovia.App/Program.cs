@@ -45,9 +45,11 @@ public static class Program
         switch (mode.Verb)
         {
             case Ralnovia.Core.LaunchVerb.Version:
+                Ralnovia.Platform.ParentConsole.Attach();
                 Console.WriteLine($"ralnovia {Version} (Windows)");
                 return 0;
             case Ralnovia.Core.LaunchVerb.Help:
+                Ralnovia.Platform.ParentConsole.Attach();
                 Console.WriteLine("ralnovia            run the resident app");
                 Console.WriteLine("ralnovia --version  print the version");
                 return 0;
@@ -56,6 +58,7 @@ public static class Program
             case Ralnovia.Core.LaunchVerb.Settings:
                 return RunResident(openSettings: true);
             default:
+                Ralnovia.Platform.ParentConsole.Attach();
                 // Distinct non-zero so scripts can tell "not ported yet" from "ran fine".
                 Console.Error.WriteLine("ralnovia: this command is not available on Windows yet");
                 return 2;
