@@ -31,8 +31,11 @@ public sealed class RalnoviaServer : IDisposable
         Start();
     }
 
-    public int Port { get; }
+    private int Port { get; }
     public string Origin => "http://127.0.0.1:" + Port;
+
+    /// <summary>Raised when a key's state is asked for, as a session does while it waits for approval.</summary>
+    public event Action? Polled;
 
     /// <summary>Listens again on the same port, keeping the keys it knew.</summary>
     public void Start()
@@ -87,6 +90,7 @@ public sealed class RalnoviaServer : IDisposable
                     break;
                 case ("GET", ["v1", "keys", var id]) when Authorized(request) == id:
                     Reply(response, 200, new { approved = _keys[id].Approved });
+                    Polled?.Invoke();
                     break;
                 case ("DELETE", ["v1", "keys", var id]) when Authorized(request) == id:
                     _keys.TryRemove(id, out _);

@@ -1,6 +1,6 @@
 // Stand-in: the Vosk speech recognizer's .NET binding (package Vosk), which cannot be had here.
 // Only the members JapaneseRecognizer calls; it hears the tone code (ToneCode.cs) and answers in
-// Vosk's JSON shapes: {"result":[{"conf","end","start","word"}...],"text":"w1 w2"} and {"partial":"w1 w2"}.
+// Vosk's JSON shapes: {"result":[{"end","start","word"}...],"text":"w1 w2"} and {"partial":"w1 w2"}.
 using System.Text.Json;
 using Ralnovia.Stubs;
 
@@ -66,7 +66,7 @@ public sealed class VoskRecognizer : IDisposable
     {
         var text = string.Join(" ", words.Select(w => w.Text));
         return withWords && words.Count > 0
-            ? JsonSerializer.Serialize(new { result = words.Select(w => new { conf = 1.0, end = w.End, start = w.Start, word = w.Text }), text })
+            ? JsonSerializer.Serialize(new { result = words.Select(w => new { end = w.End, start = w.Start, word = w.Text }), text })
             : JsonSerializer.Serialize(new { text });
     }
 
