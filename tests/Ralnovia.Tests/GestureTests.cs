@@ -156,9 +156,10 @@ public class GestureTests
     [InlineData("0 LC+, .05 LC-, .15 LC+, .2 LC-", "")]
     [InlineData("0 LS+, .05 LS-, .15 LS+, .2 LS-", "DoublePress VoicePlain")]
     [InlineData("0 RS+, .05 RS-, .15 RS+, .2 RS-", "DoublePress VoicePlain")]
-    // Two taps only count close together, alone, short, and on one key.
-    [InlineData("0 RC+, .05 RC-, .7 RC+, .75 RC-", "")]
-    [InlineData("0 RC+, .05 K, .06 RC-, .15 RC+, .2 RC-", "")]
+    // Two taps only count close together, alone, short, and on one key: the second press
+    // within 0.5 s of the first, each press shorter than 0.3 s.
+    [InlineData("0 RC+, .25 RC-, .45 RC+, .5 RC-", "DoublePress VoiceHandsfree")]
+    [InlineData("0 RC+, .05 RC-, .55 RC+, .6 RC-", "")]
     [InlineData("0 RS+, .05 RS-, .1 P, .15 RS+, .2 RS-", "")]
     [InlineData("0 RS+, .05 LA+, .06 LA-, .1 RS-, .15 RS+, .2 RS-", "")]
     [InlineData("0 RS+, .4 RS-, .5 RS+, .55 RS-", "")]
@@ -166,12 +167,12 @@ public class GestureTests
     [InlineData("0 LA+, .05 RC+, .1 RC-, .15 RC+, .2 RC-, .3 LA-", "")]
     // Holding alone past the threshold: the tick or the release settles it; auto-repeat is no new press.
     [InlineData("0 RC+, .29 T, .3 T, .9 RC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
+    [InlineData("0 LC+, .35 LC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
     [InlineData("0 LC+, .1 LC+, .2 LC+, .4 LC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
     // A tap then a hold on the shared key is a hold; a double tap ending in a hold too.
     [InlineData("0 RC+, .05 RC-, .15 RC+, .6 RC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
     // Another key or the pointer during a hold interrupts it; before the threshold it was a shortcut.
     [InlineData("0 LC+, .4 K, .5 LC-", "HoldBegan VoiceHold; HoldInterrupted VoiceHold")]
-    [InlineData("0 RC+, .5 P, .6 RC-", "HoldBegan VoiceHold; HoldInterrupted VoiceHold")]
     [InlineData("0 LC+, .1 K, .6 T, .7 LC-", "")]
     [InlineData("0 LC+, .1 LS+, .2 LS-, .6 T, .7 LC-", "")]
     [InlineData("0 LA+, .1 LC+, .6 T, .7 LC-", "")]

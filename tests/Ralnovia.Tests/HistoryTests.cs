@@ -38,20 +38,20 @@ public class HistoryTests
         var store = Open(root.Paths, written, maxCount: 3);
         Capture(store, root.Paths, written, "first", 1000);
         Capture(store, root.Paths, written, "second", 2000);
-        var firstUid = store.Snapshot()[1].Uid;
+        var (secondUid, firstUid) = (store.Snapshot()[0].Uid, store.Snapshot()[1].Uid);
         Assert.True(store.TogglePin(firstUid));
-        Capture(store, root.Paths, written, "first", 3000);   // the same text again: one row, counted twice
-        Capture(store, root.Paths, written, "third", 4000);
+        Capture(store, root.Paths, written, "third", 3000);
+        Capture(store, root.Paths, written, "second", 4000);  // the same text again: one row, counted twice
         Capture(store, root.Paths, written, "fourth", 5000);
         var big = new string('x', TextCapture.SpillBytes + 1);
-        Capture(store, root.Paths, written, big, 6000);          // a fourth unpinned row: the oldest goes
+        Capture(store, root.Paths, written, big, 6000);          // a fourth unpinned row: the oldest unpinned goes, not the older pin
 
         var reloaded = Open(root.Paths, written, maxCount: 3).Snapshot();
         Assert.Equal(["file", "text", "text", "text"], reloaded.Select(e => e.Kind));
-        Assert.Equal([null, "fourth", "third", "first"], reloaded.Select(e => e.Text));
-        var first = reloaded[3];
-        Assert.Equal((firstUid, 1000L, 3000L, 2), (first.Uid, first.FirstTsms!.Value, first.Tsms, first.CopyCount!.Value));
-        Assert.True(first.IsPinned && first.IsDictation);
+        Assert.Equal([null, "fourth", "second", "first"], reloaded.Select(e => e.Text));
+        var second = reloaded[2];
+        Assert.Equal((secondUid, 2000L, 4000L, 2), (second.Uid, second.FirstTsms!.Value, second.Tsms, second.CopyCount!.Value));
+        Assert.True(reloaded[3].IsPinned && reloaded[3].IsDictation);
         var spill = reloaded[0].Files!.Single();
         Assert.Equal(big, File.ReadAllText(Path.Combine(root.Paths.Blobs, spill.Name)));
         Assert.Contains(root.Paths.History, written);

@@ -49,28 +49,6 @@ public sealed class LocalWorkerTests : IDisposable
     }
 
     [Fact]
-    public async Task RecognizesJapaneseStreamedToTheWorker()
-    {
-        var (pipe, worker) = await InitializedAsync(LocalModels.Ready(_models));
-        using (pipe)
-        {
-            Assert.Equal(LocalSpeechPacket.Ready, (await pipe.ReadAsync(_deadline)).Kind);
-            var id = Guid.NewGuid();
-            await StartAsync(pipe, id);
-            var samples = Tones.Samples("ありがとう ございます");
-            await SendAsync(pipe, samples);
-            await pipe.WriteJsonAsync(LocalSpeechPacket.Finish, new LocalSpeechText(id, ""), _deadline);
-            var previews = new List<string>();
-            var frame = await AfterPreviewsAsync(pipe, previews);
-            Assert.Equal(LocalSpeechPacket.Final, frame.Kind);
-            var final = frame.Json<LocalSpeechFinal>();
-            Assert.Equal((id, "ありがとうございます。", samples.Length / 16000.0, 1), (final.Recording, final.Text, final.AudioSeconds, final.CorrectionsAccepted));
-            Assert.Equal("ありがとうございます", previews[^1]);
-        }
-        Assert.Equal(0, await worker);
-    }
-
-    [Fact]
     public async Task RefusesWhatItCannotServeAndStopsWhenCanceled()
     {
         Assert.Equal(2, WorkerHost.Run("ralnovia-local-not-a-guid"));

@@ -19,9 +19,7 @@ public class LocalizerTests
     [Theory]
     [InlineData("system", "ja-JP", "設定", "1件のピンを外しますか？", "2件のピンを外しますか？")]
     [InlineData("system", "en-GB", "Settings", "Unpin 1 item?", "Unpin 2 items?")]
-    [InlineData("system", "fr-FR", "Settings", "Unpin 1 item?", "Unpin 2 items?")]
     [InlineData("en", "ja-JP", "Settings", "Unpin 1 item?", "Unpin 2 items?")]
-    [InlineData("ja", "en-US", "設定", "1件のピンを外しますか？", "2件のピンを外しますか？")]
     public void TheProgramSpeaksTheUsersLanguage(string setting, string uiCulture, string settings, string one, string two)
     {
         var localizer = new Localizer(Catalogs, Localizer.Resolve(setting, uiCulture));

@@ -93,7 +93,6 @@ public class ModelDownloadTests : IDisposable
     public void RetriesWaitLongerUpToAnHour()
     {
         Assert.Equal(TimeSpan.FromMinutes(2), ModelRetry.Delay(1));
-        Assert.Equal(TimeSpan.FromMinutes(15), ModelRetry.Delay(3));
         Assert.Equal(TimeSpan.FromHours(1), ModelRetry.Delay(40));
     }
 

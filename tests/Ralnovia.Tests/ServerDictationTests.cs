@@ -19,6 +19,13 @@ public sealed class ServerDictationTests : IDisposable
         public void Delete() => Bytes = null;
     }
 
+    /// <summary>Whisper and Windows speech, which the router must not ask for a ralnovia_server session.</summary>
+    private sealed class OtherEngine : IRecognitionEngine
+    {
+        public Task<string> TranscribeAsync(RecognitionRequest request, CancellationToken cancellation) =>
+            Task.FromResult("another engine");
+    }
+
     private static readonly HttpClient Browser = new();
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ralnovia-server-" + Guid.NewGuid().ToString("N"));
     private readonly RalnoviaServer _server = new();
@@ -32,6 +39,7 @@ public sealed class ServerDictationTests : IDisposable
         var paths = new AppPaths(_root, _root);
         _settings = new AppSettings(new SettingsStore(paths.Settings));
         _settings.Store.Write("lorralia_origin", _server.Origin + "/", "");
+        _settings.Store.Write("recognition_engine", "ralnovia_server", "");
         _session = new LorraliaSession(_secrets);
         _engine = new ServerRecognitionEngine(_session, _settings, paths);
     }
@@ -47,15 +55,26 @@ public sealed class ServerDictationTests : IDisposable
     private Task SignInAsync() => _session.SignInAsync(_settings.LorraliaOrigin,
         async uri => (await Browser.GetAsync(uri)).EnsureSuccessStatusCode(), CancellationToken.None);
 
-    private Task<string> TranscribeAsync(string wav) => _engine.CreateSession()
-        .TranscribeAsync(new RecognitionRequest(wav, "ja", "", null), CancellationToken.None);
+    // As AppHost joins it: the router starts the session of the chosen engine.
+    private Task<string> TranscribeAsync(string wav) =>
+        new RecognitionRouter(_settings, new OtherEngine(), () => new OtherEngine(), _engine).CreateSession().TranscribeAsync(new RecognitionRequest(wav, "ja", "", null), CancellationToken.None);
 
     [Fact]
     public async Task DictatesThroughTheRalnoviaServer()
     {
         var changes = 0;
         _session.Changed += () => changes++;
-        await SignInAsync();
+        // The user approves in the browser only after the session has asked twice: till then it waits.
+        var polls = 0;
+        var waited = new TaskCompletionSource();
+        _server.Polled += () => { if (Interlocked.Increment(ref polls) == 2) waited.TrySetResult(); };
+        var page = new TaskCompletionSource<Uri>();
+        var signIn = _session.SignInAsync(_settings.LorraliaOrigin, uri => { page.SetResult(uri); return Task.CompletedTask; },
+            CancellationToken.None);
+        await Task.WhenAny(waited.Task, signIn);
+        Assert.False(signIn.IsCompleted);
+        (await Browser.GetAsync(await page.Task)).EnsureSuccessStatusCode();
+        await signIn;
         Assert.True(_session.IsSignedIn);
         Assert.Equal(1, changes);
 
@@ -77,7 +96,7 @@ public sealed class ServerDictationTests : IDisposable
     }
 
     [Fact]
-    public async Task WhileTheServerIsDownRecordingsWaitToBeSentAgainOrDiscarded()
+    public async Task WhileTheServerIsDownOrRefusesTheKeyRecordingsWaitToBeSentAgainOrDiscarded()
     {
         await SignInAsync();
         _server.Stop();
@@ -91,8 +110,11 @@ public sealed class ServerDictationTests : IDisposable
         Assert.Equal(["あさ"], recovered);
         Assert.Equal(0, _engine.PendingCount);
 
-        _server.Stop();
-        await Assert.ThrowsAsync<RecognitionFailedException>(() => TranscribeAsync(Tones.Wav(_root, "よる")));
+        // The key signed out elsewhere: the server answers 401, and the recording waits for a new sign-in.
+        using (var elsewhere = new LorraliaSession(new MemorySecretStore { Bytes = _secrets.Bytes }))
+            await elsewhere.SignOutAsync(CancellationToken.None);
+        error = await Assert.ThrowsAsync<RecognitionFailedException>(() => TranscribeAsync(Tones.Wav(_root, "よる")));
+        Assert.Equal("windows.flash.serverPending", error.FlashKey);
         Assert.Equal(1, _engine.PendingCount);
         _engine.DiscardPending();
         Assert.Equal(0, _engine.PendingCount);

@@ -224,7 +224,7 @@ public sealed class WhisperDictationTests : IDisposable
     }
 
     [Fact]
-    public async Task LiveWordsComeFromThePreviewModelWhenItIsHere()
+    public async Task LiveWordsComeFromThePreviewModelWhenItIsHereAndWhisperStandsInForLocal()
     {
         var preview = Path.Combine(_root, "models", "ggml-tiny.bin");
         string? previewModel = null;
@@ -236,6 +236,12 @@ public sealed class WhisperDictationTests : IDisposable
         File.WriteAllText(preview, "model");
         Assert.True(router.IsAvailable);
         Assert.Equal("いま", (await router.PreviewAsync(Tones.Wav(_root, "いま"), "ja", "", 1.0, CancellationToken.None)).Trim());
+
+        // Local Japanese chosen before its models are here: whisper stands in, for live words and the take's session.
+        _settings.Store.Write("recognition_engine", "local_streaming", "");
+        router.WhisperStandsInForLocal = () => true;
+        Assert.True(router.IsAvailable);
+        Assert.IsType<IncrementalWhisperSession>(router.CreateSession());
         _settings.Store.Write("recognition_engine", "windows_online", "");
         Assert.False(router.IsAvailable);
     }
