@@ -39,12 +39,11 @@ public sealed class LocalWorkerTests : IDisposable
             await pipe.WriteAsync(LocalSpeechPacket.Audio, LocalSpeechProtocol.Pcm(samples[at..], Math.Min(1600, samples.Length - at)), _deadline);
     }
 
-    /// <summary>The next packet that is not a preview; the previews' texts are collected.</summary>
-    async Task<LocalSpeechFrame> AfterPreviewsAsync(Stream pipe, List<string> previews)
+    /// <summary>The next packet that is not a preview.</summary>
+    async Task<LocalSpeechFrame> AfterPreviewsAsync(Stream pipe)
     {
         LocalSpeechFrame frame;
-        while ((frame = await pipe.ReadAsync(_deadline)).Kind == LocalSpeechPacket.Preview)
-            previews.Add(frame.Json<LocalSpeechText>().Text);
+        while ((frame = await pipe.ReadAsync(_deadline)).Kind == LocalSpeechPacket.Preview) { }
         return frame;
     }
 
@@ -66,7 +65,7 @@ public sealed class LocalWorkerTests : IDisposable
             await StartAsync(pipe, id);
             await SendAsync(pipe, Tones.Samples("あいう"));
             await pipe.WriteJsonAsync(LocalSpeechPacket.Cancel, new LocalSpeechText(id, ""), _deadline);
-            var canceled = await AfterPreviewsAsync(pipe, []);
+            var canceled = await AfterPreviewsAsync(pipe);
             Assert.Equal((LocalSpeechPacket.Canceled, id), (canceled.Kind, canceled.Json<LocalSpeechText>().Recording));
             // The worker stays ready for the next recording, which must be Japanese.
             await pipe.WriteJsonAsync(LocalSpeechPacket.Start, new LocalSpeechStart(Guid.NewGuid(), "en"), _deadline);
