@@ -31,6 +31,7 @@ public class FormatStringTests
         Assert.Equal("50% %#@items", F("50% %#@items", "en", 1));             // unfinished: copied as written
         Assert.Equal("7 / 2 items", F("%ld / %#@items@", "en", 7, 2));        // the variant sees its own count
         Assert.Equal("x 1 item", F("%@ %2$#@items@", "en", "x", 1));
+        Assert.Equal("x 0 items", F("%@ %#@items@", "en", "x"));             // a missing count is zero
         Assert.Equal("box: 2 files in box", F("%@: %#@pair@", "en", "box", 2)); // "$" keeps every argument
         Assert.Equal("no clips, one clip, 0 items", F("%#@clips@, %#@clips@, %#@items@", "en", 0, 1, 0));
         Assert.Equal("[]", F("[%#@nope@]", "en", 1));

@@ -176,8 +176,8 @@ public class GestureTests
     [InlineData("0 LC+, .1 K, .6 T, .7 LC-", "")]
     [InlineData("0 LC+, .1 LS+, .2 LS-, .6 T, .7 LC-", "")]
     [InlineData("0 LA+, .1 LC+, .6 T, .7 LC-", "")]
-    // Another modifier alone does not end a hold.
-    [InlineData("0 LC+, .4 LS+, .45 LS-, .5 LC-", "HoldBegan VoiceHold; HoldEnded VoiceHold")]
+    // Another modifier during a hold interrupts it too.
+    [InlineData("0 LC+, .4 LS+, .45 LS-, .5 LC-", "HoldBegan VoiceHold; HoldInterrupted VoiceHold")]
     public void RecognizerRules(string script, string expected) => Assert.Equal(expected, Play(script));
 
     [Fact]

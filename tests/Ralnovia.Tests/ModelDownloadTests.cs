@@ -15,7 +15,7 @@ public class ModelDownloadTests : IDisposable
         if (Directory.Exists(_directory)) Directory.Delete(_directory, true);
     }
 
-    /// <summary>The network: serves <see cref="Body"/>, from the asked offset with a 206 when it honours Range.</summary>
+    /// <summary>The network: serves <see cref="Body"/>, from the asked offset with a 206 when it honours Range (a 416 past its end).</summary>
     private sealed class Network(bool honoursRange) : HttpMessageHandler
     {
         public List<(string Url, long? From)> Asked { get; } = [];
@@ -25,6 +25,7 @@ public class ModelDownloadTests : IDisposable
             var from = request.Headers.Range?.Ranges.Single().From;
             Asked.Add((request.RequestUri!.ToString(), from));
             var start = honoursRange ? (int)(from ?? 0) : 0;
+            if (start >= Body.Length) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.RequestedRangeNotSatisfiable));
             return Task.FromResult(new HttpResponseMessage(start > 0 ? HttpStatusCode.PartialContent : HttpStatusCode.OK)
             { Content = new ByteArrayContent(Body[start..]) });
         }
@@ -57,11 +58,11 @@ public class ModelDownloadTests : IDisposable
     [Fact]
     public async Task ResumesRestartsAndRejectsByTheRules()
     {
-        async Task<(Network Network, string Final, Progress Progress)> FromHalf(string folder, bool honoursRange, string sha = "")
+        async Task<(Network Network, string Final, Progress Progress)> FromHalf(string folder, bool honoursRange, string sha = "", int have = 100_000)
         {
             var directory = Path.Combine(_directory, folder);
             Directory.CreateDirectory(directory);
-            File.WriteAllBytes(Path.Combine(directory, "m.bin.partial"), Body[..100_000]);
+            File.WriteAllBytes(Path.Combine(directory, "m.bin.partial"), Body[..have]);
             var network = new Network(honoursRange);
             var progress = new Progress();
             await new ModelDownloader(new HttpClient(network)).DownloadAsync(Artifact("m.bin", sha), directory, progress, CancellationToken.None);
@@ -76,6 +77,11 @@ public class ModelDownloadTests : IDisposable
 
         // A server that ignores Range sends the whole file with a 200: it replaces the partial, not appended to it.
         Assert.Equal(Body, File.ReadAllBytes((await FromHalf("restart", honoursRange: false)).Final));
+
+        // A partial that already holds every byte is checked and moved into place, with nothing asked.
+        var whole = await FromHalf("whole", honoursRange: true, have: Body.Length);
+        Assert.Empty(whole.Network.Asked);
+        Assert.Equal(Body, File.ReadAllBytes(whole.Final));
 
         // A sha256 mismatch fails and leaves neither the model nor its partial.
         await Assert.ThrowsAsync<InvalidDataException>(() => FromHalf("bad", true, new string('0', 64)));

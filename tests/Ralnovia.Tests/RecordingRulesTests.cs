@@ -45,8 +45,9 @@ public class RecordingRulesTests
 
         Assert.Equal(new TranscriptPostProcessPlan(true, true, false), TranscriptPostProcessPlan.Plan(DictationMode.Translate, RecordingStopReason.SilenceAfterSpeech));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, false), TranscriptPostProcessPlan.Plan(DictationMode.Fast, RecordingStopReason.SilenceAfterSpeech));
-        // A key stop is a finished phrase too.
+        // A key stop is a finished phrase too, and so is one cut at the hard limit while speaking.
         Assert.Equal(TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.SilenceAfterSpeech), TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.Manual));
+        Assert.Equal(TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.SilenceAfterSpeech), TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.MaxDurationReached));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, true), TranscriptPostProcessPlan.Plan(DictationMode.Format, RecordingStopReason.ForcedStop));
         Assert.Equal(new TranscriptPostProcessPlan(false, false, false), TranscriptPostProcessPlan.Plan(DictationMode.Fast, RecordingStopReason.ForcedStop));
 

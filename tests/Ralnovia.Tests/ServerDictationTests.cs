@@ -134,6 +134,14 @@ public sealed class ServerDictationTests : IDisposable
         Assert.Equal(message, error.Message);
         Assert.Equal("windows.flash.serverFailed", error.FlashKey);
         Assert.Equal(0, _engine.PendingCount);
+
+        // Sent again from the queue, the same answer drops it too.
+        _server.Stop();
+        await Assert.ThrowsAsync<RecognitionFailedException>(() => TranscribeAsync(wav));
+        _server.Start();
+        error = await Assert.ThrowsAsync<RecognitionFailedException>(() => _engine.RetryAsync(_ => { }, CancellationToken.None));
+        Assert.Equal(message, error.Message);
+        Assert.Equal(0, _engine.PendingCount);
     }
 
     [Fact]

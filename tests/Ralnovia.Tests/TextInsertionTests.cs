@@ -80,9 +80,9 @@ public class TextInsertionTests
     }
 
     [Theory]
-    [InlineData("W:b", InsertionOutcomeKind.Failed, 2, "b\nc", "W:a V R")]
-    [InlineData("R", InsertionOutcomeKind.Failed, 1, "\nb\nc", "W:a V R")]
-    [InlineData("V", InsertionOutcomeKind.Failed, 0, "a\nb\nc", "W:a V")]
+    [InlineData("W:b", InsertionOutcomeKind.Failed, 2, "b\nc", "W:a V R B:before")]
+    [InlineData("R", InsertionOutcomeKind.Failed, 1, "\nb\nc", "W:a V R B:before")]
+    [InlineData("V", InsertionOutcomeKind.Failed, 0, "a\nb\nc", "W:a V B:before")]
     [InlineData("stop", InsertionOutcomeKind.Stopped, 3, "\nc", "W:a V R W:b V B:before")]
     public void PasteStopsOrFailsBetweenSteps(string refused, InsertionOutcomeKind kind, int delivered,
         string untyped, string steps)

@@ -49,8 +49,8 @@ public sealed class WavFileWriter : IDisposable
 
     public void Dispose()
     {
-        Finish();
-        _stream.Dispose();
+        try { Finish(); }
+        finally { _stream.Dispose(); }
     }
 
     public static byte[] Header(int sampleRate, long frames)

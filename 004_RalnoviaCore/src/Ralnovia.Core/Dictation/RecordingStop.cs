@@ -11,7 +11,7 @@ public static class RecordingStopReasons
 {
     /// <summary>True for the reasons that mean the device never delivered audio: those end the wait rather than waiting longer.</summary>
     public static bool IsIncomplete(this RecordingStopReason reason) =>
-        reason is not RecordingStopReason.Manual and not RecordingStopReason.SilenceAfterSpeech;
+        reason is not RecordingStopReason.Manual and not RecordingStopReason.MaxDurationReached and not RecordingStopReason.SilenceAfterSpeech;
 }
 
 /// <summary>

@@ -54,7 +54,9 @@ public sealed class KeyEventPump : IDisposable
     public void Post(KeyEvent keyEvent)
     {
         if (_queue.IsAddingCompleted) return;
-        _queue.Add(keyEvent);
+        // Dispose may complete the queue between the check and the add: the event is dropped then too.
+        try { _queue.Add(keyEvent); }
+        catch (InvalidOperationException) { }
     }
 
     /// <summary>Publishes recording state to filter modifier edges without re-entering the recognizer.</summary>

@@ -130,7 +130,7 @@ public static class KeySpec
         if ((combo.Value.Modifiers & KeyModifiers.Alt) != 0) parts.Add("Alt");
         if ((combo.Value.Modifiers & KeyModifiers.Shift) != 0) parts.Add("Shift");
         if ((combo.Value.Modifiers & KeyModifiers.Win) != 0) parts.Add("Win");
-        var key = Normalize(spec).Split('+')[^1].Trim();
+        var key = Normalize(spec).Split('+').Select(p => p.Trim()).Last(p => p.Length > 0);
         parts.Add(KeyName(key));
         return string.Join(" + ", parts);
     }

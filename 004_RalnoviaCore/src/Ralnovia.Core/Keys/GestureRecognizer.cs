@@ -77,9 +77,8 @@ public sealed class GestureRecognizer
         {
             if (pressed != modifier)
             {
-                // A chord (ctrl+shift) is neither a tap nor a lone hold.
-                _alone = false;
-                _tapped = null;
+                // A chord (ctrl+shift) is neither a tap nor a lone hold: as with any other key, a hold begun is interrupted.
+                OtherInput(time, actions);
             }
             else if (!isDown)
             {

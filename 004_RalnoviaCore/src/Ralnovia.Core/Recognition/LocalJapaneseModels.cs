@@ -58,10 +58,12 @@ public static class LocalJapaneseModels
                     else { Directory.CreateDirectory(Path.GetDirectoryName(destination)!); System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, destination); }
                 }
             var final = CheckedChild(directory, VoskDirectory);
-            if (Directory.Exists(final)) Directory.Move(final, CheckedChild(directory, ".previous-" + Guid.NewGuid().ToString("N")));
+            var previous = CheckedChild(directory, ".previous-" + Guid.NewGuid().ToString("N"));
+            if (Directory.Exists(final)) Directory.Move(final, previous);
             Directory.Move(CheckedChild(staging, VoskDirectory), final);
             File.WriteAllText(Path.Combine(final, ".archive-sha256"), VoskSha);
             try { Directory.Delete(staging); } catch (IOException) { }
+            if (Directory.Exists(previous)) try { Directory.Delete(previous, true); } catch (IOException) { }
         }
         File.WriteAllText(Path.Combine(directory, ".ready"), BundleId);
         if (!IsReady(directory)) throw new InvalidDataException("Local model bundle is incomplete");

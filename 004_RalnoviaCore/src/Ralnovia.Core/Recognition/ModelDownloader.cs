@@ -24,6 +24,17 @@ public sealed class ModelDownloader(HttpClient http)
         var final = Path.Combine(directory, model.FileName);
         var partial = final + ".partial";
         var have = File.Exists(partial) ? new FileInfo(partial).Length : 0;
+        if (have >= model.ExpectedBytes)
+        {
+            // An earlier run wrote every byte but stopped before the check below: a range from
+            // the end would be refused, so check it now, and start over if it is not the model.
+            if (string.Equals(await Sha256OfFileAsync(partial, cancellation).ConfigureAwait(false), model.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Move(partial, final, overwrite: true);
+                return;
+            }
+            have = 0;
+        }
 
         var root = Path.GetPathRoot(Path.GetFullPath(directory))!;
         var free = new DriveInfo(root).AvailableFreeSpace;

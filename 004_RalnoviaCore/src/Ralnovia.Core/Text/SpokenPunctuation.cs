@@ -203,7 +203,7 @@ public static class SpokenPunctuation
     }
 
     private static bool IsSameMark(string mark, string candidate) =>
-        mark == "！" ? candidate is "！" or "!" : candidate is "？" or "?";
+        mark is "！" or "!" ? candidate is "！" or "!" : candidate is "？" or "?";
 
     private static string Rewrite(string[] characters, List<Match> matches)
     {

@@ -137,7 +137,7 @@ public sealed class DictionaryDocument
             }
         }
         result.Append(string.Join("\n", lines));
-        result.Append('\n');
+        if (lines.Count > 0) result.Append('\n');
         return result.ToString();
     }
 

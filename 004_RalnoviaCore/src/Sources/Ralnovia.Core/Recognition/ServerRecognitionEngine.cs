@@ -155,21 +155,15 @@ public sealed class ServerRecognitionEngine : IRecognitionEngine, IRecognitionSe
                 if (state == "failed" && root.TryGetProperty("failure", out var failure) &&
                     failure.GetString() is "nothing_recognized" or "rewrite_failed")
                 {
-                    if (deleteOnSuccess)
-                    {
                         File.Delete(path);
-                        Changed?.Invoke();
-                    }
+                    Changed?.Invoke();
                     throw new RecognitionFailedException("Ralnovia Server could not recognize this recording.", "windows.flash.serverFailed");
                 }
             }
             else if (status is >= 400 and < 500 and not (401 or 408 or 429))
             {
-                if (deleteOnSuccess)
-                {
-                    File.Delete(path);
-                    Changed?.Invoke();
-                }
+                File.Delete(path);
+                Changed?.Invoke();
                 throw new RecognitionFailedException("Ralnovia Server refused the recording (HTTP " + status + ").", "windows.flash.serverFailed");
             }
             throw new RecognitionFailedException("Ralnovia Server did not complete the recording; kept for Send Again.", "windows.flash.serverPending");

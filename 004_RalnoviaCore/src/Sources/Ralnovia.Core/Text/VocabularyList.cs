@@ -44,6 +44,8 @@ public static class VocabularyList
         var characters = 0;
         foreach (var term in Terms(text))
         {
+            // A term the leading ones already carry takes none of the budget.
+            if (reserved.Any(r => Graphemes.SameCharacters(r, term))) continue;
             if (terms.Count + reserved.Count >= WhisperPromptTermLimit) break;
             // The "、" separator counts as one character.
             var next = (terms.Count == 0 ? 0 : 1) + Graphemes.Count(term);

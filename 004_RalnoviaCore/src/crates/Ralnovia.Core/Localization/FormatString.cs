@@ -112,14 +112,15 @@ public static class FormatString
     }
 
     /// <summary>A variant without positional references receives only its own argument (unless
-    /// that is the first one); a variant using `$` keeps the whole argument list.</summary>
+    /// that is the first one), or the count of zero it was chosen by when that is missing; a
+    /// variant using `$` keeps the whole argument list.</summary>
     private static string FormatVariant(
         string form, IReadOnlyList<object?> arguments, int ownIndex, string language,
         IReadOnlyDictionary<string, Dictionary<string, string>>? variables)
     {
         var subject = arguments;
         if (ownIndex > 0 && !form.Contains('$'))
-            subject = new List<object?> { arguments[ownIndex] };
+            subject = new List<object?> { ownIndex < arguments.Count ? arguments[ownIndex] : 0L };
         return Format(form, subject, language, variables);
     }
 }
