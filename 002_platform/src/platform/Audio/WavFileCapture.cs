@@ -127,7 +127,7 @@ public sealed class WavFileCapture : IAudioCapture
             }
             else
             {
-                stream.BaseStream.Seek(size, SeekOrigin.Current);
+                stream.BaseStream.Seek(size + (size & 1), SeekOrigin.Current);
             }
         }
         throw new InvalidDataException($"no audio in {path}");

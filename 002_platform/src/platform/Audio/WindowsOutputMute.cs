@@ -61,7 +61,10 @@ public sealed class WindowsOutputMute : IOutputMute
             {
                 return;
             }
-            Put(_device, _wasMuted);
+            if (!Put(_device, _wasMuted))
+            {
+                return;
+            }
             _device = null;
             TryDelete(_pendingPath);
             Log.Info("output mute: restored");
@@ -70,7 +73,7 @@ public sealed class WindowsOutputMute : IOutputMute
 
     // A previous process may have ended with a mute in place. The record holds the prior
     // state and the device; a device that was unmuted before is unmuted again, and the
-    // record is deleted in every case.
+    // record is deleted unless that unmute failed.
     public static void RecoverLeftover(string pendingPath)
     {
         try
@@ -82,7 +85,10 @@ public sealed class WindowsOutputMute : IOutputMute
             string[] record = File.ReadAllLines(pendingPath);
             if (record.Length >= 2 && record[0] == "0")
             {
-                Put(record[1], false);
+                if (!Put(record[1], false))
+                {
+                    return;
+                }
                 Log.Warn("output mute: a previous run ended while the output was muted; unmuted it");
             }
             TryDelete(pendingPath);
@@ -93,17 +99,19 @@ public sealed class WindowsOutputMute : IOutputMute
         }
     }
 
-    private static void Put(string deviceId, bool muted)
+    private static bool Put(string deviceId, bool muted)
     {
         try
         {
             using var enumerator = new MMDeviceEnumerator();
             using MMDevice reference = enumerator.GetDevice(deviceId);
             reference.AudioEndpointVolume.Mute = muted;
+            return true;
         }
         catch (Exception error)
         {
             Log.Warn($"output mute: the device could not be set: {error.GetType().Name}");
+            return false;
         }
     }
 

@@ -74,6 +74,10 @@ public sealed class WindowsSpeechEngine : ILiveRecognitionEngine
             {
                 Release(recognizer);
             }
+            if (error is RecognitionFailedException)
+            {
+                throw;
+            }
             throw Failure(
                 $"Windows speech could not start ({error.GetType().Name}, 0x{error.HResult:X8}). "
                     + "Check the speech language, microphone access and Online speech recognition in Windows Settings."
