@@ -616,7 +616,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
 
     private void PasteLastDictation() => _ = Task.Run(() =>
     {
-        var latest = _history!.Snapshot().FirstOrDefault(entry => entry.IsDictation && entry.Text != null);
+        var latest = _history?.Snapshot().FirstOrDefault(entry => entry.IsDictation && entry.Text != null);
         if (latest?.Text is not string text) { _hud.Flash("dictation.pasteLast.none"); return; }
         if (_foreground.Current() != InsertionTargetKind.External)
         {
@@ -712,16 +712,16 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
         using var http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         var downloader = new ModelDownloader(http);
 
-        if (_downloadingModel) return;
+        if (Interlocked.Exchange(ref _downloadingModel, true)) return;
 
         var progress = new Progress<double>(fraction =>
         {
+            if (!Volatile.Read(ref _downloadingModel)) return;
             var percent = Math.Clamp((int)(fraction * 100), 0, 100);
             _tray.SetTooltip("Ralnovia " + percent + "%");
             if (Interlocked.Exchange(ref _downloadPercentValue, percent) != percent)
                 OnUi(() => _settingsWindow?.Refresh());
         });
-        _downloadingModel = true;
         Volatile.Write(ref _downloadPercentValue, 0);
         try
         {

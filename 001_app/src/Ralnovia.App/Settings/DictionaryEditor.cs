@@ -31,6 +31,7 @@ internal sealed class DictionaryEditor
     private IReadOnlyList<string> _comments = [];
     private string _language;
     private bool _loading;
+    private bool _unread;                 // the file is there but could not be read; never written over
 
     public DictionaryEditor(
         Localizer localizer, AppSettings settings, Func<string, string> file,
@@ -195,14 +196,16 @@ internal sealed class DictionaryEditor
     private void Load()
     {
         _loading = true;
+        _unread = false;
         _rows.Clear();
         var document = DictionaryDocument.Empty;
         try
         {
             if (File.Exists(Path)) document = DictionaryDocument.Parse(File.ReadAllText(Path, System.Text.Encoding.UTF8));
         }
-        catch (IOException reason)
+        catch (Exception reason) when (reason is IOException or UnauthorizedAccessException)
         {
+            _unread = true;
             Log.Warn("settings: the dictionary could not be read: " + reason.Message);
         }
         _comments = document.Comments;
@@ -219,7 +222,7 @@ internal sealed class DictionaryEditor
 
     private void Save()
     {
-        if (_loading) return;
+        if (_loading || _unread) return;
         var entries = _rows
             .Select(r => new DictionaryEntry(Clean(r.Correct), Clean(r.Misheard), r.Enabled))
             .Where(e => !e.IsEmpty)

@@ -273,7 +273,7 @@ internal sealed class AppearancePane
                 _l.L("dictation.settings.appearance.preview.frame.hint").Trim() + "（70〜200）",
                 Overlay(Stepper("hud_scale_percent", 100, 70, 200, 10, "%"))),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.frame"), "",
-                SettingsUi.Inline(frame, Overlay(frameReset))),
+                SettingsUi.Inline(frame, frameReset)),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.corners"),
                 _l.L("dictation.settings.appearance.preview.corners.hint").Trim() + "（0〜40）",
                 Overlay(Stepper("hud_corner_radius", 14, 0, 40, 2, "pt"))),

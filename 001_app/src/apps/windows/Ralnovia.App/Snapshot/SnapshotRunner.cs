@@ -307,7 +307,7 @@ internal static class SnapshotRunner
 
     /// <summary>
     /// Controls that run past what holds them, found by CutSideways, and text that needs more room
-    /// than it was given: wider than its box when it wraps, taller when it does not.
+    /// than it was given: taller than its box when it wraps, wider when it does not.
     /// </summary>
     private static List<string> ClippedText(FrameworkElement root)
     {
@@ -340,7 +340,7 @@ internal static class SnapshotRunner
             var sideways = block.Margin.Left + block.Margin.Right;
             var upright = block.Margin.Top + block.Margin.Bottom;
 
-            block.Measure(block.TextWrapping == TextWrapping.Wrap
+            block.Measure(block.TextWrapping != TextWrapping.Wrap
                 ? new Size(double.PositiveInfinity, double.PositiveInfinity)
                 : new Size(width + sideways, double.PositiveInfinity));
             var needed = new Size(
@@ -348,8 +348,8 @@ internal static class SnapshotRunner
                 Math.Max(0, block.DesiredSize.Height - upright));
             block.InvalidateMeasure();
 
-            var ran = block.TextWrapping == TextWrapping.Wrap && needed.Width > width + Scale;
-            var taller = block.TextWrapping != TextWrapping.Wrap && needed.Height > height + Scale;
+            var ran = block.TextWrapping != TextWrapping.Wrap && needed.Width > width + Scale;
+            var taller = block.TextWrapping == TextWrapping.Wrap && needed.Height > height + Scale;
 
             if (ran || taller)
             {

@@ -123,11 +123,20 @@ public sealed class TrayIcon : IDisposable
         {
             return System.Drawing.SystemIcons.Application;
         }
-        // 画像を 32px に縮めてアイコンハンドルを取る。
+        // 画像を 32px に縮めてアイコンハンドルを取る。FromHandle はハンドルを持たないので、
+        // 自前のハンドルを持つ写しを返し、元のハンドルは壊す。
         using var source = new System.Drawing.Bitmap(path);
         using var scaled = new System.Drawing.Bitmap(source, new System.Drawing.Size(32, 32));
-        return System.Drawing.Icon.FromHandle(scaled.GetHicon());
+        var handle = scaled.GetHicon();
+        using var borrowed = System.Drawing.Icon.FromHandle(handle);
+        var icon = (System.Drawing.Icon)borrowed.Clone();
+        DestroyIcon(handle);
+        return icon;
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+    private static extern bool DestroyIcon(nint hIcon);
 
     /// <summary>状態を反映する。</summary>
     public void Refresh(TrayState state)
@@ -159,6 +168,7 @@ public sealed class TrayIcon : IDisposable
     public void Dispose()
     {
         _icon.Visible = false;
+        _icon.Icon?.Dispose();
         _icon.Dispose();
         _menu.Dispose();
     }
