@@ -14,6 +14,9 @@ public static class WindowHelpers
         NativeMethods.SetWindowLongW(window, Win32.GwlExStyle,
             NativeMethods.GetWindowLongW(window, Win32.GwlExStyle) | Win32.WsExNoActivate | Win32.WsExToolWindow);
 
+    // An icon handle made for the tray (GetHicon), once the tray holds its own copy.
+    public static void DestroyIcon(nint icon) => NativeMethods.DestroyIcon(icon);
+
     // This process is in front (the popup was), so SetForegroundWindow is allowed; should it
     // still be refused, the calling thread joins the input of the window in front and tries again.
     public static void Restore(nint window)

@@ -5,6 +5,12 @@ namespace Ralnovia.Platform.Interop;
 // The user32/kernel32 calls of the platform classes.
 internal static partial class NativeMethods
 {
+    // icons
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool DestroyIcon(nint hIcon);
+
     // clipboard
 
     [DllImport("user32.dll")]

@@ -57,8 +57,6 @@ public static class VocabularyList
             terms.Add(term);
         }
 
-        var visibleOrder = reserved.Concat(
-            terms.Where(term => !reserved.Any(r => Graphemes.SameCharacters(r, term))));
-        return string.Join("、", visibleOrder);
+        return string.Join("、", reserved.Concat(terms));
     }
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows.Forms;
 using Ralnovia.Core.Localization;
 using Ralnovia.Core.Seams;
+using Ralnovia.Platform.Input;
 
 namespace Ralnovia.App.Tray;
 
@@ -130,13 +131,9 @@ public sealed class TrayIcon : IDisposable
         var handle = scaled.GetHicon();
         using var borrowed = System.Drawing.Icon.FromHandle(handle);
         var icon = (System.Drawing.Icon)borrowed.Clone();
-        DestroyIcon(handle);
+        WindowHelpers.DestroyIcon(handle);
         return icon;
     }
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
-    private static extern bool DestroyIcon(nint hIcon);
 
     /// <summary>状態を反映する。</summary>
     public void Refresh(TrayState state)
