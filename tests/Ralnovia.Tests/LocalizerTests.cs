@@ -7,7 +7,7 @@ namespace Ralnovia.Tests;
 public class LocalizerTests
 {
     private static readonly string Root = FindRoot();
-    private static readonly string Catalogs = Path.Combine(Root, "001_app", "Resources");
+    private static readonly string Catalogs = Path.Combine(Root, "Ralnovia.App", "Resources");
 
     private static string FindRoot()
     {
@@ -50,7 +50,7 @@ public class LocalizerTests
             JsonDocument.Parse(File.ReadAllText(Path.Combine(Catalogs, language + ".json")))
                 .RootElement.EnumerateObject().Select(entry => entry.Name).ToHashSet());
         var source = string.Join("\n",
-            new[] { "001_app", "002_platform", "003_Implementation", "004_RalnoviaCore" }
+            new[] { "Ralnovia.App", "Ralnovia.Platform", "Ralnovia.LocalRecognition", "Ralnovia.Core" }
                 .SelectMany(part => Directory.EnumerateFiles(Path.Combine(Root, part), "*.cs", SearchOption.AllDirectories))
                 .Where(path => !path.Split(Path.DirectorySeparatorChar).Any(folder => folder is "obj" or "bin"))
                 .Select(File.ReadAllText));

@@ -112,7 +112,7 @@ public sealed class WhisperDictationTests : IDisposable
         var router = new RecognitionRouter(_settings, engine,
             () => throw new InvalidOperationException("not the engine in use"), engine);
         var coordinator = new DictationCoordinator(_settings, _paths, new WavFileCapture(wav), router,
-            _desk, _desk, _desk, new CuePlayer(Path.Combine(Root, "001_app", "Resources", "Sounds")), _desk,
+            _desk, _desk, _desk, new CuePlayer(Path.Combine(Root, "Ralnovia.App", "Resources", "Sounds")), _desk,
             new History(_history, _paths), _desk, text => _desk.Pasted.Enqueue("copied:" + text));
         coordinator.Preview = router;
         return coordinator;
