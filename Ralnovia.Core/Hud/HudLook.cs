@@ -152,7 +152,7 @@ public sealed record HudLook(
     /// <see cref="LightPanel"/> of THIS, so contrast is judged against what's really behind
     /// the bars.
     /// </summary>
-    public string MeasuredBackground => SolidBackground ? BackgroundColor : "#2A2A2A";
+    public string MeasuredBackground => SolidBackground ? BackgroundColor : HudColor.Glass;
 
     /// <summary>
     /// True when the measured background is light enough that bar highlights need an

@@ -22,29 +22,29 @@ public static class HudPlacement
         var autoWidth = Math.Min(Math.Min(Math.Round(560 * scale), Math.Max(Math.Round(240 * scale), areaWidth - 80)), areaWidth);
         return (autoWidth, Math.Round(86 * scale));
     }
-    public static (double X, double Y) Origin(HudLook look, double left, double top, double width, double height, double w, double h, double pointerX, double pointerY)
+    public static (double X, double Y) Origin(HudLook look, double left, double top, double width, double height, double hudWidth, double hudHeight, double pointerX, double pointerY)
     {
         double x, y;
         switch (look.Position)
         {
-            case "top_center":
-                x = left + (width - w) / 2; y = top + TopMargin; break;
-            case "near_cursor":
+            case HudLook.PositionTop:
+                x = left + (width - hudWidth) / 2; y = top + TopMargin; break;
+            case HudLook.PositionPointer:
             {
                 var gap = Math.Round(PointerGap * look.Scale);
-                x = pointerX - w / 2;
+                x = pointerX - hudWidth / 2;
                 var below = pointerY + gap;
-                var above = pointerY - gap - h;
-                y = below + h <= top + height ? below : above >= top ? above : (top + height - pointerY >= pointerY - top ? below : above);
+                var above = pointerY - gap - hudHeight;
+                y = below + hudHeight <= top + height ? below : above >= top ? above : (top + height - pointerY >= pointerY - top ? below : above);
                 break;
             }
-            case "custom" when look.HasCustomPoint:
+            case HudLook.PositionCustom when look.HasCustomPoint:
                 x = look.CustomX; y = look.CustomY; break;
             default:
-                x = left + (width - w) / 2; y = top + height - h - BottomMargin; break;
+                x = left + (width - hudWidth) / 2; y = top + height - hudHeight - BottomMargin; break;
         }
-        x = Math.Clamp(x, left, Math.Max(left, left + width - w));
-        y = Math.Clamp(y, top, Math.Max(top, top + height - h));
+        x = Math.Clamp(x, left, Math.Max(left, left + width - hudWidth));
+        y = Math.Clamp(y, top, Math.Max(top, top + height - hudHeight));
         return (Math.Round(x), Math.Round(y));
     }
 }
