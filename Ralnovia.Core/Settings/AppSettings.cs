@@ -1,5 +1,6 @@
 using Ralnovia.Core.Dictation;
 using Ralnovia.Core.Keys;
+using Ralnovia.Core.Update;
 
 namespace Ralnovia.Core.Settings;
 
@@ -197,7 +198,7 @@ public sealed class AppSettings(SettingsStore store)
 
     public bool AutoUpdateEnabled => Store.ReadBool("autoUpdateEnabled", true);
 
-    public int UpdateCheckIntervalHours => Store.ReadInt("updateCheckIntervalHours", 24, 0, 8760);
+    public int UpdateCheckIntervalHours => Store.ReadInt("updateCheckIntervalHours", UpdatePolicy.DefaultIntervalHours, 0, UpdatePolicy.MaxIntervalHours);
 
     public string UpdateFeedUrl => Store.ReadString("updateFeedURL", DefaultUpdateFeedUrl);
 }

@@ -56,9 +56,9 @@ public sealed record UpdateState(
     public void Save(string path)
     {
         var root = new JsonObject { ["schema"] = Schema };
-        if (LastCheck is { } checked_)
+        if (LastCheck is { } lastCheck)
         {
-            root["lastCheckTsms"] = checked_.ToUnixTimeMilliseconds();
+            root["lastCheckTsms"] = lastCheck.ToUnixTimeMilliseconds();
         }
         if (!string.IsNullOrEmpty(DismissedVersion))
         {
