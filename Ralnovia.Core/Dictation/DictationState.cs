@@ -98,7 +98,7 @@ public static class ListeningDisplayPlan
 ///
 /// The interval is deliberately not user-configurable (just whatever
 /// <see cref="Interval"/> is): every tick is a full decode, so it has to be
-/// slow enough that a typical sherpa-onnx pass (the only engine Issue 4
+/// slow enough that a typical sherpa-onnx pass (the only engine this build
 /// ships) finishes comfortably within it, and a knob for an unmeasured
 /// engine would be a worse guess than one fixed value. <see cref="Interval"/>
 /// is the literal interval between *starts* of consecutive passes — see
@@ -113,7 +113,7 @@ public sealed class PreviewLoop
 {
     /// <summary>
     /// The smallest your-voice-so-far before a pass is worth waiting for. A
-    /// second of Issue 4's testing hints carried most of the mode's fragility,
+    /// second of testing hints carried most of the mode's fragility,
     /// so nothing shorter is ever transcribed — the widget keeps its centered
     /// draft until there is a whole word to decode.
     /// </summary>
