@@ -473,7 +473,7 @@ public sealed class HistoryStore
     public int CountExpiring(int ttlDays)
     {
         if (ttlDays <= 0) return 0;
-        var cutoff = _now() - (long)ttlDays * 86_400_000L;
+        var cutoff = _now() - ttlDays * 86_400_000L;
         lock (_gate) return _entries.Count(e => !e.IsPinned && e.Tsms > 0 && e.Tsms < cutoff);
     }
 
@@ -486,7 +486,7 @@ public sealed class HistoryStore
         var before = _entries.Count;
         if (TtlDays > 0)
         {
-            var cutoff = _now() - (long)TtlDays * 86_400_000L;
+            var cutoff = _now() - TtlDays * 86_400_000L;
             _entries.RemoveAll(e => !e.IsPinned && e.Tsms > 0 && e.Tsms < cutoff);
         }
         var removed = before - _entries.Count;
