@@ -71,9 +71,9 @@ public static class KeySpec
     /// name. A key with no modifier is accepted only when it is a function key
     /// (F1-F24). Returns null on an unknown modifier or key name.
     /// </summary>
-    public static KeyCombo? Parse(string description)
+    public static KeyCombo? Parse(string spec)
     {
-        var parts = Normalize(description).Split('+')
+        var parts = Normalize(spec).Split('+')
             .Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length == 0) return null;
 
