@@ -25,7 +25,7 @@ public sealed class WhisperCliEngine : IRecognitionEngine, IPreviewEngine
             _previewModelPath = previewModelPath ?? (() => null);
         }
 
-        // <summary>T034: one retry without --vad if it fails with it, on a warning log line;
+        // <summary>One retry without --vad if it fails with it, on a warning log line;
         // with no VAD model the path is identical to before (whole audio)</summary>
         public async Task<string> TranscribeAsync(RecognitionRequest request, CancellationToken cancellation)
         {
@@ -54,7 +54,7 @@ public sealed class WhisperCliEngine : IRecognitionEngine, IPreviewEngine
         private readonly Func<string?> _previewModelPath;
         public bool IsAvailable { get { var path = _previewModelPath(); return path is not null && File.Exists(path); } }
 
-        /// <summary>T004: draft pass — same dispatcher, but with no VAD and no second attempt, a
+        /// <summary>Draft pass — same dispatcher, but with no VAD and no second attempt, a
         /// tighter deadline, and a debug log line instead of an info one.</summary>
         public Task<string> PreviewAsync(
             string wavPath, string language, string vocabularyPrompt, double durationSeconds, CancellationToken cancellation)

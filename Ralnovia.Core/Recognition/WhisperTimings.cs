@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Ralnovia.Core.Recognition;
 
-/// <summary>T036: stage timings printed by whisper.cpp to stderr.</summary>
+/// <summary>Stage timings printed by whisper.cpp to stderr.</summary>
 public sealed record WhisperTimings(
     double LoadMilliseconds, double EncodeMilliseconds, double DecodeMilliseconds, double TotalMilliseconds)
 {
