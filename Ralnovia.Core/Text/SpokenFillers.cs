@@ -17,7 +17,7 @@ public static class SpokenFillers
     private const string MarkAfterInterjection = "！!？?〜ー…";
 
     // The second field marks fillers that are also ordinary words: those go only before a comma.
-    private static readonly (string Spoken, bool Disfluency)[] Entries =
+    private static readonly (string Spoken, bool OrdinaryWord)[] Entries =
     [
         ("えーっと", false), ("ええっと", false),
         ("えーと", false), ("ええと", false), ("えっと", false), ("えと", false),
@@ -32,7 +32,7 @@ public static class SpokenFillers
         while (index < text.Length)
         {
             var skipped = 0;
-            foreach (var (spoken, disfluency) in Entries)
+            foreach (var (spoken, ordinaryWord) in Entries)
             {
                 if (spoken == KeptByRules || string.CompareOrdinal(text, index, spoken, 0, spoken.Length) != 0)
                 {
@@ -40,7 +40,7 @@ public static class SpokenFillers
                 }
                 var after = index + spoken.Length;
                 char? following = after < text.Length ? text[after] : null;
-                if (disfluency)
+                if (ordinaryWord)
                 {
                     // Without a comma after it, or right after hiragana, it is a word of its own ('あの人').
                     if (following != '、' || (output.Length > 0 && IsHiragana(output[^1])))
@@ -69,11 +69,11 @@ public static class SpokenFillers
 
         var cleaned = output.ToString();
         // Collapse the punctuation left doubled by the removals.
-        foreach (var (mojibake, single) in new[] { ("、、", "、"), ("、。", "。"), ("。、", "。") })
+        foreach (var (doubled, single) in new[] { ("、、", "、"), ("、。", "。"), ("。、", "。") })
         {
-            while (cleaned.Contains(mojibake, StringComparison.Ordinal))
+            while (cleaned.Contains(doubled, StringComparison.Ordinal))
             {
-                cleaned = cleaned.Replace(mojibake, single, StringComparison.Ordinal);
+                cleaned = cleaned.Replace(doubled, single, StringComparison.Ordinal);
             }
         }
         var lead = 0;
