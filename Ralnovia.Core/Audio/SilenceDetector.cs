@@ -153,7 +153,7 @@ public sealed class SilenceDetector
             _highPassLastInput = samples[0];
         }
         double squaredSum = 0, broadbandSquaredSum = 0;
-        double high = _highPassLastInput, filtered = _highPassLastOutput;
+        double lastInput = _highPassLastInput, filtered = _highPassLastOutput;
         int zeroRun = 0, maximumZeroRun = 0;
         for (int i = 0; i < frames; i++)
         {
@@ -168,13 +168,13 @@ public sealed class SilenceDetector
                 zeroRun = 0;
             }
             double current = value;
-            double output = _highPassAlpha * (filtered + current - high);
-            high = current;
+            double output = _highPassAlpha * (filtered + current - lastInput);
+            lastInput = current;
             filtered = output;
             squaredSum += output * output;
             broadbandSquaredSum += current * current;
         }
-        _highPassLastInput = high;
+        _highPassLastInput = lastInput;
         _highPassLastOutput = filtered;
         _lastBroadbandLevel = Math.Sqrt(broadbandSquaredSum / frames) / 32768;
         _lastWasCaptureGap = maximumZeroRun >= CaptureGapFrames(_sampleRate);
@@ -229,8 +229,8 @@ public sealed class SilenceDetector
             }
             else
             {
-                double rate = level < _speechLevel ? SpeechFallAlpha : SpeechRiseAlpha;
-                _speechLevel += rate * (level - _speechLevel);
+                double alpha = level < _speechLevel ? SpeechFallAlpha : SpeechRiseAlpha;
+                _speechLevel += alpha * (level - _speechLevel);
             }
         }
 
