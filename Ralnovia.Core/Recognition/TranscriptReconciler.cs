@@ -242,7 +242,6 @@ public static class TranscriptReconciler
         /// </summary>
         public bool DropsWords()
         {
-            const int dropped = DroppedWordRun;
             var nextOrigin = 0;
             var lastMatched = -1;
             for (var target = 0; target <= _match.Length; target++)
@@ -260,7 +259,7 @@ public static class TranscriptReconciler
                         spokenCharacters += _wordLength[word];
                     }
 
-                if (spoken >= dropped && epilogue * 2 < spokenCharacters)
+                if (spoken >= DroppedWordRun && epilogue * 2 < spokenCharacters)
                     return true;
 
                 if (target < _match.Length)
