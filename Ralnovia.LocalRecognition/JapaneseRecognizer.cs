@@ -42,8 +42,8 @@ public sealed class JapaneseRecognizer : IDisposable
         _correctorDirectory = Path.Combine(modelDirectory, "reazon");
         _tokens = new(File.ReadLines(Path.Combine(_correctorDirectory, "tokens.txt")).Select(line =>
         {
-            var id = line.LastIndexOfAny(new[] { ' ', '\t' });
-            return id > 0 ? line[..id] : line;
+            var separator = line.LastIndexOfAny(new[] { ' ', '\t' });
+            return separator > 0 ? line[..separator] : line;
         }), StringComparer.Ordinal);
         _hints = _wantedHints = HotwordLines(hints);
         _corrector = Corrector(_hints);
@@ -318,23 +318,23 @@ public sealed class JapaneseRecording : IDisposable
     private long QuietestPoint(long low, long high)
     {
         low = Math.Max(low, _pcm.Oldest);    // an overlong utterance may no longer be fully available
-        const int field = Rate * 60 / 1000;
+        const int window = Rate * 60 / 1000;
         const int hop = Rate / 100;
-        if (high - low <= field) return Math.Max(low, high);
+        if (high - low <= window) return Math.Max(low, high);
         var samples = _pcm.Copy(low, high);
         double energy = 0, best = double.MaxValue;
         int bestIndex = 0;
         for (var i = 0; i < samples.Length; i++)
         {
             energy += samples[i] * samples[i];
-            if (i >= field) energy -= samples[i - field] * samples[i - field];
-            if (i >= field - 1 && (i - field + 1) % hop == 0 && energy < best)
+            if (i >= window) energy -= samples[i - window] * samples[i - window];
+            if (i >= window - 1 && (i - window + 1) % hop == 0 && energy < best)
             {
                 best = energy;
-                bestIndex = i - field + 1;
+                bestIndex = i - window + 1;
             }
         }
-        return low + bestIndex + field / 2;
+        return low + bestIndex + window / 2;
     }
 
     /// <summary>Queue one bounded offline correction if its audio is still retained. A failed correction leaves the online words in place.</summary>
