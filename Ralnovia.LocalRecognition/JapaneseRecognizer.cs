@@ -36,7 +36,7 @@ public sealed class JapaneseRecognizer : IDisposable
         _cpuProvider = "cpu:" + config;
         Vosk.Vosk.SetLogLevel(-1);
         var load = Stopwatch.StartNew();
-        _online = new VoskModel(Path.Combine(modelDirectory, "vosk-model-small-ja-0.22"));
+        _online = new VoskModel(Path.Combine(modelDirectory, LocalJapaneseModels.VoskDirectory));
         OnlineLoadMilliseconds = load.Elapsed.TotalMilliseconds;
         load.Restart();
         _correctorDirectory = Path.Combine(modelDirectory, "reazon");
@@ -196,7 +196,7 @@ public sealed class JapaneseRecording : IDisposable
     readonly List<SpeechWord> _words = new();
     readonly List<UtteranceCorrection> _corrections = new();
     readonly object _gate = new();
-    readonly PcmTimeline _pcm = new((int)(Rate * 20.0));
+    readonly PcmTimeline _pcm = new(Rate * 20);
     long _samples, _openFrom = -1, _closedUntil;
     double _onlineMilliseconds, _correctionMilliseconds;
     int _longSkipped, _correctionFailures;
@@ -212,7 +212,7 @@ public sealed class JapaneseRecording : IDisposable
     internal JapaneseRecording(VoskModel model, string vadPath, string cpuProvider, Func<float[], string> correct)
     {
         _correct = correct;
-        _online = new(model, 16_000);
+        _online = new(model, Rate);
         _online.SetWords(true);
         var vad = new VadModelConfig { Provider = cpuProvider };
         vad.SileroVad.Model = vadPath;
