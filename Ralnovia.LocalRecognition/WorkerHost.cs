@@ -31,14 +31,14 @@ public static class WorkerHost
         var first = await LocalSpeechProtocol.ReadAsync(pipe).ConfigureAwait(false);
         if (first.Kind != LocalSpeechPacket.Initialize) return 2;
         var init = LocalSpeechProtocol.Json<LocalSpeechInitialize>(first);
-        if (init.Version != 1 || !Path.IsPathFullyQualified(init.ModelDirectory) || !LocalJapaneseModels.IsReady(init.ModelDirectory))
+        if (init.Version != LocalSpeechProtocol.Version || !Path.IsPathFullyQualified(init.ModelDirectory) || !LocalJapaneseModels.IsReady(init.ModelDirectory))
         {
             await SendErrorAsync("models_missing", pipe).ConfigureAwait(false);
             return 2;
         }
         var readyClock = Stopwatch.StartNew();
         using var recognizer = new JapaneseRecognizer(init.ModelDirectory, init.Hints);
-        await LocalSpeechProtocol.WriteJsonAsync(pipe, LocalSpeechPacket.Ready, new LocalSpeechReady(1, readyClock.Elapsed.TotalMilliseconds, recognizer.OnlineLoadMilliseconds, recognizer.CorrectionLoadMilliseconds)).ConfigureAwait(false);
+        await LocalSpeechProtocol.WriteJsonAsync(pipe, LocalSpeechPacket.Ready, new LocalSpeechReady(LocalSpeechProtocol.Version, readyClock.Elapsed.TotalMilliseconds, recognizer.OnlineLoadMilliseconds, recognizer.CorrectionLoadMilliseconds)).ConfigureAwait(false);
         JapaneseRecording? recording = null;
         Guid id = Guid.Empty, lastCompleted = Guid.Empty;
         string preview = "";
