@@ -15,14 +15,14 @@ public sealed class WaveInCapture : IAudioCapture
     private const int Rate = 16000;
     private const int BufferMilliseconds = 256;
 
-    // WaveInEvent.StopRecording returns before the capture thread delivers the last buffers
+    // WaveIn.StopRecording returns before the capture thread delivers the last buffers
     // (up to three, one per NumberOfBuffers). Stop waits for RecordingStopped so a recording's
     // tail audio reaches the listeners; this bounds the wait for a device that is gone or
     // silent mid-stop.
     private const int StopWaitMilliseconds = 600;
 
     private readonly object _gate = new();
-    private WaveInEvent? _device;
+    private WaveIn? _device;
     // DataAvailable consumers read the slice synchronously, so one reusable block per capture
     // is handed to every listener; consumers that retain samples copy them.
     private short[] _samples = new short[4096];
@@ -38,10 +38,10 @@ public sealed class WaveInCapture : IAudioCapture
     public static IReadOnlyList<string> DeviceNames()
     {
         var names = new List<string>();
-        int count = WaveInEvent.DeviceCount;
+        int count = WaveIn.DeviceCount;
         for (int index = 0; index < count; index++)
         {
-            names.Add(WaveInEvent.GetCapabilities(index).ProductName);
+            names.Add(WaveIn.GetCapabilities(index).ProductName);
         }
         return names;
     }
@@ -54,7 +54,7 @@ public sealed class WaveInCapture : IAudioCapture
         lock (_gate)
         {
             int deviceNumber = ResolveDevice(deviceId);
-            var device = new WaveInEvent
+            var device = new WaveIn
             {
                 WaveFormat = new WaveFormat(Rate, 16, 1),
                 BufferMilliseconds = BufferMilliseconds,
@@ -83,10 +83,10 @@ public sealed class WaveInCapture : IAudioCapture
         {
             return -1; // WAVE_MAPPER: the default microphone
         }
-        int count = WaveInEvent.DeviceCount;
+        int count = WaveIn.DeviceCount;
         for (int index = 0; index < count; index++)
         {
-            if (string.Equals(WaveInEvent.GetCapabilities(index).ProductName, deviceId, StringComparison.Ordinal))
+            if (string.Equals(WaveIn.GetCapabilities(index).ProductName, deviceId, StringComparison.Ordinal))
             {
                 return index;
             }
@@ -125,7 +125,7 @@ public sealed class WaveInCapture : IAudioCapture
                 _device = null;
             }
         }
-        if (sender is WaveInEvent stopped)
+        if (sender is WaveIn stopped)
         {
             stopped.DataAvailable -= OnData;
             stopped.RecordingStopped -= OnStopped;
@@ -145,7 +145,7 @@ public sealed class WaveInCapture : IAudioCapture
 
     public void Stop()
     {
-        WaveInEvent? device;
+        WaveIn? device;
         lock (_gate)
         {
             device = _device;
