@@ -181,7 +181,7 @@ public sealed class WindowsClipboard
             NativeMethods.GlobalFree(handle);
     }
 
-    // Snapshot every memory format present, for the paste save/restore (7.1.4). Handle-like
+    // Snapshot every memory format present, for the paste save/restore. Handle-like
     // formats (bitmaps, palettes, metafiles, owner-display) are excluded: saving their handles
     // and restoring them is unsafe, and the loss is accepted.
     public IReadOnlyList<KeyValuePair<uint, byte[]>>? Snapshot()
@@ -263,6 +263,6 @@ public sealed class WindowsClipboard
     }
 
     // After a paste's restore, the sequence number that restore created is recorded, so
-    // the history monitor can recognise (and ignore) its own write (7.1.4).
+    // the history monitor can recognise (and ignore) its own write.
     public long LastRestoreSequence { get; private set; } = -1;
 }

@@ -14,7 +14,7 @@ public sealed class WindowsPasteSink : IPasteSink, ITypingSink
     private readonly IForegroundProbe _foreground;
     private readonly Func<bool> _wantsSnapshot;
 
-    // one clipboard turn at a time across threads (request 18.3): the paste path and the
+    // one clipboard turn at a time across threads: the paste path and the
     // typing path are both callers.
     private readonly object _turn = new();
 
