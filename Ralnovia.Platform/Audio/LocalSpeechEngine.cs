@@ -107,7 +107,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
                 return;
         }
         StopWorker();
-        var name = "ralnovia-local-" + Guid.NewGuid().ToString("N");
+        var name = LocalSpeechProtocol.PipePrefix + Guid.NewGuid().ToString("N");
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte,
             PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous, 8192, 8192);
@@ -165,11 +165,11 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
         try { await exited.ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-        if (ready.Version != 1) throw new InvalidDataException("Local worker version mismatch");
+        if (ready.Version != LocalSpeechProtocol.Version) throw new InvalidDataException("Local worker version mismatch");
         _identity = identity;
         LastLoadMilliseconds = ready.LoadMilliseconds;
         LastLoad = ready;
-        Core.Logging.Log.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+        Log.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"local recognition ready: load_ms={ready.LoadMilliseconds:F1} " +
             $"protocol={ready.Version}"));
 
@@ -177,7 +177,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
         {
             await pipe.WaitForConnectionAsync(token).ConfigureAwait(false);
             await pipe.WriteJsonAsync(LocalSpeechPacket.Initialize,
-                    new LocalSpeechInitialize(1, models, _hints ?? InitialHints?.Invoke()),
+                    new LocalSpeechInitialize(LocalSpeechProtocol.Version, models, _hints ?? InitialHints?.Invoke()),
                     token)
                 .ConfigureAwait(false);
             var frame = await pipe.ReadAsync(token).ConfigureAwait(false);
@@ -357,7 +357,7 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
             if (Volatile.Read(ref _disposed) != 0 ||
                 Volatile.Read(ref _streamFailed) != 0) return;
             if (count == 0) return;
-            if (count < 0 || count > samples.Length || count > 16000)
+            if (count < 0 || count > samples.Length || count > LocalSpeechProtocol.MaximumAudioSamples)
                 throw new InvalidDataException("Invalid local speech capture frame");
             var frame = new short[count];
             Array.Copy(samples, frame, count);
@@ -462,12 +462,12 @@ public sealed class LocalSpeechEngine : IRecognitionEngine, IRecognitionSessionF
                             if (await received.WaitAsync(TimeSpan.FromSeconds(3))
                                 .ConfigureAwait(false) is not null)
                             {
-                                using var startDeadline =
+                                using var ackDeadline =
                                     CancellationTokenSource.CreateLinkedTokenSource(
                                         _owner._lifetime.Token);
-                                startDeadline.CancelAfter(TimeSpan.FromSeconds(3));
+                                ackDeadline.CancelAfter(TimeSpan.FromSeconds(3));
                                 var ack = await connection.Pipe.ReadAsync(
-                                        startDeadline.Token)
+                                        ackDeadline.Token)
                                     .ConfigureAwait(false);
                                 if (ack.Kind != LocalSpeechPacket.Canceled ||
                                     ack.Json<LocalSpeechText>().Recording != id)
