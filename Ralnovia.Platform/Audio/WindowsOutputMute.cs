@@ -104,8 +104,8 @@ public sealed class WindowsOutputMute : IOutputMute
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            using MMDevice reference = enumerator.GetDevice(deviceId);
-            reference.AudioEndpointVolume.Mute = muted;
+            using MMDevice device = enumerator.GetDevice(deviceId);
+            device.AudioEndpointVolume.Mute = muted;
             return true;
         }
         catch (Exception error)
