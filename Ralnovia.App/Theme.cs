@@ -22,12 +22,12 @@ internal static class Theme
 
     public static void Apply(string appearance)
     {
-        string appearance_ = Normalize(appearance);
-        bool dark = appearance_ == Dark || (appearance_ == System && WindowsUsesDark());
+        string normalized = Normalize(appearance);
+        bool dark = normalized == Dark || (normalized == System && WindowsUsesDark());
 
         if (Application.Current is { } app)
         {
-            app.ThemeMode = appearance_ switch
+            app.ThemeMode = normalized switch
             {
                 Light => ThemeMode.Light,
                 Dark => ThemeMode.Dark,
