@@ -79,7 +79,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
     private long _lastUsedTicks = DateTime.UtcNow.Ticks;
     private string _owner = "";
 
-    private int? _downloadPercent =>
+    private int? CurrentDownloadPercent =>
         System.Threading.Volatile.Read(ref _downloadPercentValue) is var v and >= 0 ? v : null;
 
     private readonly ForegroundProbe _foreground = new();
@@ -112,7 +112,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
         Log.Info("ralnovia starting; data directory " + _paths.Root);
         Log.Info("platform=windows version=" + Program.Version
             + " os=" + Environment.OSVersion.Version + " arch=" + RuntimeInformation.ProcessArchitecture);
-        if (store.LoadProblem != null) Log.Warn(store.LoadProblem!);
+        if (store.LoadProblem != null) Log.Warn(store.LoadProblem);
 
         var catalogs = Path.Combine(_appDirectory, "Resources");
         var culture = Localizer.Resolve(_settings.Language, CultureInfo.CurrentUICulture.Name);
@@ -482,7 +482,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
                 LocalRecognizerFailed = () => _localPreparationFailed,
                 PreviewModelInUse = ResolvePreviewModelPath,
                 ModelInUse = () => ModelCatalog.UsablePath(_settings.WhisperModelSetting, _paths.Models),
-                DownloadPercent = () => _downloadPercent,
+                DownloadPercent = () => CurrentDownloadPercent,
                 ModelsDirectory = _paths.Models,
                 DictionaryFile = _paths.DictionaryFile,
                 DownloadModel = () => _ = DownloadModelAsync(),
@@ -669,8 +669,8 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
         if (!resized || HudLook.Read(_settings.Store).Position == "custom")
         {
             _settings.Store.Write("hud_position", "custom", "bottom_center");
-            _settings.Store.Write("hud_custom_x", frame.X, -1e6);
-            _settings.Store.Write("hud_custom_y", frame.Y, -1e6);
+            _settings.Store.Write("hud_custom_x", frame.X, HudLook.Unset);
+            _settings.Store.Write("hud_custom_y", frame.Y, HudLook.Unset);
         }
         if (resized)
         {
