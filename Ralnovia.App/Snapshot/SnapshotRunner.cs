@@ -137,7 +137,7 @@ internal static class SnapshotRunner
         window.Close();
         await IdleAsync();
 
-        var hud = new HudWindow(localizer, () => HudLook.Read(settings.Store), (frame, moved) => { });
+        var hud = new HudWindow(localizer, () => HudLook.Read(settings.Store), (frame, resized) => { });
 
         var surfaces = new (string Name, Action Show)[]
         {
@@ -192,7 +192,7 @@ internal static class SnapshotRunner
 
         // A see-through window has no solid colour of its own, so it is drawn over a neutral one.
         var behind = window.AllowsTransparency
-            ? (Brush)new SolidColorBrush(Color.FromRgb(107, 142, 168))
+            ? new SolidColorBrush(Color.FromRgb(107, 142, 168))
             : window.Background ?? Brushes.White;
 
         return Save(content, behind, path, report);
@@ -312,14 +312,14 @@ internal static class SnapshotRunner
     private static List<string> ClippedText(FrameworkElement root)
     {
         var clipped = new List<string>();
-        var queue = new Stack<DependencyObject>();
-        queue.Push(root);
+        var stack = new Stack<DependencyObject>();
+        stack.Push(root);
 
-        while (queue.Count > 0)
+        while (stack.Count > 0)
         {
-            var element = queue.Pop();
+            var element = stack.Pop();
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
-                queue.Push(VisualTreeHelper.GetChild(element, i));
+                stack.Push(VisualTreeHelper.GetChild(element, i));
 
             if (element is FrameworkElement control && control.IsVisible && control.ActualWidth >= 1
                 && element is TextBlock or TextBox or ComboBox or Button or CheckBox)
