@@ -142,7 +142,7 @@ internal sealed class PinsPane
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(14, 16, 14, 16)
         };
-        WpfButton extracted = ToolButton("\uE710", _l.L("settings.pins.add.tip"), delegate
+        WpfButton add = ToolButton("\uE710", _l.L("settings.pins.add.tip"), delegate
         {
             Add();
         });
@@ -168,7 +168,7 @@ internal sealed class PinsPane
             Orientation = WpfOrientation.Horizontal,
             Margin = new Thickness(14, 8, 14, 10)
         };
-        foreach (WpfButton item in new WpfButton[4] { extracted, _remove, _up, _down })
+        foreach (WpfButton item in new WpfButton[4] { add, _remove, _up, _down })
         {
             item.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
             stackPanel.Children.Add(item);
@@ -178,7 +178,7 @@ internal sealed class PinsPane
         Grid grid = new Grid();
         grid.Children.Add(_grid);
         grid.Children.Add(_empty);
-        StackPanel stackPanel2 = new StackPanel();
+        StackPanel content = new StackPanel();
         System.Windows.Controls.TextBlock placeholder = new System.Windows.Controls.TextBlock
         {
             Text = _l.L("settings.pins.filter.placeholder"),
@@ -191,17 +191,17 @@ internal sealed class PinsPane
         {
             placeholder.Visibility = ((_filter.Text.Length == 0) ? Visibility.Visible : Visibility.Collapsed);
         };
-        Grid grid2 = new Grid();
-        grid2.Children.Add(_filter);
-        grid2.Children.Add(placeholder);
-        stackPanel2.Children.Add(SettingsUi.Card(grid2, grid, stackPanel));
-        View = stackPanel2;
+        Grid filterBox = new Grid();
+        filterBox.Children.Add(_filter);
+        filterBox.Children.Add(placeholder);
+        content.Children.Add(SettingsUi.Card(filterBox, grid, stackPanel));
+        View = content;
         Fill();
 
         // History can change under the pane (the popup pins and unpins): a shown pane follows it.
         Action changed = () => View.Dispatcher.BeginInvoke(Fill);
-        stackPanel2.Loaded += (_, _) => { _history.Changed += changed; Fill(); };
-        stackPanel2.Unloaded += (_, _) => _history.Changed -= changed;
+        content.Loaded += (_, _) => { _history.Changed += changed; Fill(); };
+        content.Unloaded += (_, _) => _history.Changed -= changed;
     }
 
     public UIElement View { get; }
@@ -290,10 +290,10 @@ internal sealed class PinsPane
             })
             .Select(item =>
             {
-                bool flag = item.entry.Kind == "text" && item.entry.Text != null;
-                string text = (flag ? OneLine(item.entry.Text!) : _l.L("settings.pins.nonEditable"));
+                bool editable = item.entry.Kind == "text" && item.entry.Text != null;
+                string text = (editable ? OneLine(item.entry.Text!) : _l.L("settings.pins.nonEditable"));
                 string? name = item.entry.Pin?.DisplayName;
-                return new Row(item.index, item.entry, string.IsNullOrEmpty(name) ? text : name, text, string.IsNullOrEmpty(name) != true, flag);
+                return new Row(item.index, item.entry, string.IsNullOrEmpty(name) ? text : name, text, !string.IsNullOrEmpty(name), editable);
             })
             .ToList();
         _grid.ItemsSource = rows;
@@ -395,11 +395,9 @@ internal sealed class PinsPane
                 string? name = conflict.Pin?.DisplayName;
                 if (name == null)
                 {
-                    string? text = conflict.Text;
-                    name = text ?? "";
+                    name = conflict.Text ?? "";
                 }
-                string preview = name;
-                preview = OneLine(preview);
+                string preview = OneLine(name);
                 if (preview.Length > 40)
                 {
                     preview = preview.Substring(0, 40) + "…";
