@@ -202,12 +202,12 @@ internal sealed class KeyMenu
 
         // The first entry is the current combination, or the default one
         // when the current key is not a combination.
-        var dflt = current;
-        if (KeySpec.Parse(dflt) is null || SingleKeys.Parse(dflt) is not null)
-            dflt = KeySpec.Parse(_slot.DefaultSpec) is null ? "ctrl+alt+z" : _slot.DefaultSpec;
+        var combination = current;
+        if (KeySpec.Parse(combination) is null || SingleKeys.Parse(combination) is not null)
+            combination = KeySpec.Parse(_slot.DefaultSpec) is null ? "ctrl+alt+z" : _slot.DefaultSpec;
 
         menu.Items.Add(Item(_l.L("dictation.settings.hotkeys.trigger.current",
-            KeySpec.Display(dflt)), dflt, current == dflt));
+            KeySpec.Display(combination)), combination, current == combination));
 
         if (_slot.AllowsSingle)
         {
