@@ -192,8 +192,8 @@ internal sealed class AppearancePane
                     var area = SystemParameters.WorkArea;
                     var (width, height) = HudPlacement.Size(look, area.Width, area.Height);
                     var (x, y) = HudPlacement.Origin(look, area.Left, area.Top, area.Width, area.Height, width, height, 0, 0);
-                    Store.Write("hud_custom_x", x, -1_000_000);
-                    Store.Write("hud_custom_y", y, -1_000_000);
+                    Store.Write("hud_custom_x", x, HudLook.Unset);
+                    Store.Write("hud_custom_y", y, HudLook.Unset);
                 }
                 Store.Write("hud_position", value, "bottom_center");
                 Changed();
@@ -255,8 +255,8 @@ internal sealed class AppearancePane
             if (_filling) return;
             var look = HudLook.Read(Store);
             Store.Write("hud_background", solid ? "solid" : "glass", "glass");
-            var background0 = solid ? look.BackgroundColor : "#2A2A2A";
-            Store.Write("hud_text_color", HudColor.TextFor(background0, look.TextColor), "#FFFFFF");
+            var paintedBackground = solid ? look.BackgroundColor : HudColor.Glass;
+            Store.Write("hud_text_color", HudColor.TextFor(paintedBackground, look.TextColor), "#FFFFFF");
             ColorEdited();
         }
 
@@ -268,10 +268,10 @@ internal sealed class AppearancePane
                 Overlay(position)),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.opacity"),
                 _l.L("dictation.settings.appearance.preview.opacity.hint").Trim() + "（40〜100）",
-                Overlay(Stepper("hud_opacity_percent", 80, 40, 100, 5, "%"))),
+                Overlay(Stepper("hud_opacity_percent", HudLook.DefaultOpacity, 40, 100, 5, "%"))),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.textSize"),
                 _l.L("dictation.settings.appearance.preview.frame.hint").Trim() + "（70〜200）",
-                Overlay(Stepper("hud_scale_percent", 100, 70, 200, 10, "%"))),
+                Overlay(Stepper("hud_scale_percent", HudLook.DefaultScale, 70, 200, 10, "%"))),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.frame"), "",
                 SettingsUi.Inline(frame, frameReset)),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.corners"),
@@ -337,8 +337,8 @@ internal sealed class AppearancePane
             if (!resized || HudLook.Read(Store).Position == "custom")
             {
                 Store.Write("hud_position", "custom", "bottom_center");
-                Store.Write("hud_custom_x", frame.X, -1_000_000d);
-                Store.Write("hud_custom_y", frame.Y, -1_000_000d);
+                Store.Write("hud_custom_x", frame.X, HudLook.Unset);
+                Store.Write("hud_custom_y", frame.Y, HudLook.Unset);
             }
             if (resized)
             {
