@@ -259,7 +259,12 @@ internal sealed class DictionaryEditor
         _grid.Visibility = all == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    public sealed class Row { public string Correct { get; set; } = ""; public string Misheard { get; set; } = ""; public bool Enabled { get; set; } = true; }
+    public sealed class Row
+    {
+        public string Correct { get; set; } = "";
+        public string Misheard { get; set; } = "";
+        public bool Enabled { get; set; } = true;
+    }
 }
 
 /// A hotkey's settings in one table: which key is edited, its default, its
