@@ -163,7 +163,7 @@ internal sealed class PinsPane
             Edit();
         });
         _edit.ToolTip = _l.L("settings.pins.edit.tip");
-        StackPanel stackPanel = new StackPanel
+        StackPanel tools = new StackPanel
         {
             Orientation = WpfOrientation.Horizontal,
             Margin = new Thickness(14, 8, 14, 10)
@@ -171,13 +171,13 @@ internal sealed class PinsPane
         foreach (WpfButton item in new WpfButton[4] { add, _remove, _up, _down })
         {
             item.Margin = new Thickness(0.0, 0.0, 4.0, 0.0);
-            stackPanel.Children.Add(item);
+            tools.Children.Add(item);
         }
         _edit.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-        stackPanel.Children.Add(_edit);
-        Grid grid = new Grid();
-        grid.Children.Add(_grid);
-        grid.Children.Add(_empty);
+        tools.Children.Add(_edit);
+        Grid table = new Grid();
+        table.Children.Add(_grid);
+        table.Children.Add(_empty);
         StackPanel content = new StackPanel();
         System.Windows.Controls.TextBlock placeholder = new System.Windows.Controls.TextBlock
         {
@@ -194,7 +194,7 @@ internal sealed class PinsPane
         Grid filterBox = new Grid();
         filterBox.Children.Add(_filter);
         filterBox.Children.Add(placeholder);
-        content.Children.Add(SettingsUi.Card(filterBox, grid, stackPanel));
+        content.Children.Add(SettingsUi.Card(filterBox, table, tools));
         View = content;
         Fill();
 
@@ -244,22 +244,22 @@ internal sealed class PinsPane
 
     private static WpfButton ToolButton(string glyph, string tip, Action action)
     {
-        WpfButton extracted = new WpfButton();
-        extracted.Content = new System.Windows.Controls.TextBlock
+        WpfButton button = new WpfButton();
+        button.Content = new System.Windows.Controls.TextBlock
         {
             Text = glyph,
             FontFamily = SettingsUi.Icons,
             FontSize = 12.0
         };
-        extracted.MinWidth = 34.0;
-        extracted.Padding = new Thickness(8.0, 5.0, 8.0, 5.0);
-        extracted.ToolTip = tip;
-        AutomationProperties.SetName(extracted, tip);
-        extracted.Click += delegate
+        button.MinWidth = 34.0;
+        button.Padding = new Thickness(8.0, 5.0, 8.0, 5.0);
+        button.ToolTip = tip;
+        AutomationProperties.SetName(button, tip);
+        button.Click += delegate
         {
             action();
         };
-        return extracted;
+        return button;
     }
 
     private bool Filtering => _filter.Text.Trim().Length > 0;
