@@ -346,14 +346,13 @@ internal sealed class KeyMenu
         var physical = e.Key == WinKey.System ? e.SystemKey : e.Key;
         Log.Debug("settings: recorder saw " + physical + " with " + System.Windows.Input.Keyboard.Modifiers.ToString());
 
-        var key = physical;
         // A modifier alone waits for the key it goes with.
-        if (key is WinKey.LeftCtrl or WinKey.RightCtrl or WinKey.LeftAlt
+        if (physical is WinKey.LeftCtrl or WinKey.RightCtrl or WinKey.LeftAlt
             or WinKey.RightAlt or WinKey.LeftShift or WinKey.RightShift
             or WinKey.LWin or WinKey.RWin)
             return;
         // Escape alone cancels the recording.
-        if (System.Windows.Input.Keyboard.Modifiers == WinModifiers.None && key == WinKey.Escape)
+        if (System.Windows.Input.Keyboard.Modifiers == WinModifiers.None && physical == WinKey.Escape)
         {
             Stop(save: null);
             return;
