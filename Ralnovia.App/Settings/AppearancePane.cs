@@ -234,10 +234,10 @@ internal sealed class AppearancePane
             solid.IsChecked = look.SolidBackground;
         });
         // 背景色を変えたら、その上で読みやすい文字色も合わせて書く。
-        var backgroundColor = ColorWell("hud_background_color", "#000000", chosen =>
+        var backgroundColor = ColorWell("hud_background_color", HudLook.DefaultBackground, chosen =>
         {
             var look = HudLook.Read(Store);
-            Store.Write("hud_text_color", HudColor.TextFor(chosen, look.TextColor), "#FFFFFF");
+            Store.Write("hud_text_color", HudColor.TextFor(chosen, look.TextColor), HudLook.DefaultText);
         });
         _fills.Add(() => backgroundColor.IsEnabled = OverlayEnabled && HudLook.Read(Store).SolidBackground);
         var contrast = new TextBlock { Foreground = SettingsUi.Warning, TextWrapping = TextWrapping.Wrap, FontSize = 12 };
@@ -256,7 +256,7 @@ internal sealed class AppearancePane
             var look = HudLook.Read(Store);
             Store.Write("hud_background", solid ? "solid" : "glass", "glass");
             var paintedBackground = solid ? look.BackgroundColor : HudColor.Glass;
-            Store.Write("hud_text_color", HudColor.TextFor(paintedBackground, look.TextColor), "#FFFFFF");
+            Store.Write("hud_text_color", HudColor.TextFor(paintedBackground, look.TextColor), HudLook.DefaultText);
             ColorEdited();
         }
 
@@ -285,10 +285,10 @@ internal sealed class AppearancePane
                 Overlay(background)),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.backgroundColor"), "", backgroundColor),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.textColor"), "",
-                Overlay(ColorWell("hud_text_color", "#FFFFFF", null))),
+                Overlay(ColorWell("hud_text_color", HudLook.DefaultText, null))),
             SettingsUi.Row(null, _l.L("dictation.settings.appearance.preview.borderColor"),
                 _l.L("dictation.settings.appearance.preview.color.hint"),
-                Overlay(ColorWell("hud_border_color", "#FFFFFF", null))),
+                Overlay(ColorWell("hud_border_color", HudLook.DefaultBorder, null))),
         };
         var panel = new StackPanel { Margin = new Thickness(14, 4, 14, 12) };
         panel.Children.Add(contrast);
