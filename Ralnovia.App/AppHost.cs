@@ -127,7 +127,7 @@ public sealed class AppHost : IDisposable, ITranscriptHistory
         _tray.TogglePause += () => _settings.HistoryPaused = !_settings.HistoryPaused;
         _tray.SkipNext += () => _settings.HistorySkipNext = true;
         _tray.CancelDictation += () => _coordinator.Cancel();
-        _tray.OpenSettingsFile += () => OnUi(ShowSettings);
+        _tray.OpenSettings += () => OnUi(ShowSettings);
         _tray.DownloadModel += () => _ = DownloadModelAsync();
         _tray.CheckForUpdates += () => _ = _updater.CheckNowAsync();
         _tray.Quit += QuitFromMenu;

@@ -46,7 +46,7 @@ public sealed class TrayIcon : IDisposable
             () => CancelDictation?.Invoke());
         _keysNotice = Item(
             localizer.L("status.openShortcutUnavailable"),
-            () => OpenSettingsFile?.Invoke());
+            () => OpenSettings?.Invoke());
         _download = Item(
             localizer.L("windows.menu.downloadModel"),
             () => DownloadModel?.Invoke());
@@ -55,7 +55,7 @@ public sealed class TrayIcon : IDisposable
         _menu.Items.Add(_keysNotice);
         _menu.Items.Add(_download);
         _menu.Items.Add(new ToolStripSeparator());
-        _menu.Items.Add(Item(localizer.L("common.settings"), () => OpenSettingsFile?.Invoke()));
+        _menu.Items.Add(Item(localizer.L("common.settings"), () => OpenSettings?.Invoke()));
         _menu.Items.Add(Item(
             localizer.L("dictation.update.checkNow"),
             () => CheckForUpdates?.Invoke()));
@@ -96,8 +96,8 @@ public sealed class TrayIcon : IDisposable
     /// <summary>録音を取り消す（状況項目）。</summary>
     public event Action? CancelDictation;
 
-    /// <summary>設定ファイルを開く（設定のメニュー項目・キー無効の状況項目）。</summary>
-    public event Action? OpenSettingsFile;
+    /// <summary>設定を開く（設定のメニュー項目・キー無効の状況項目）。</summary>
+    public event Action? OpenSettings;
 
     /// <summary>モデルを取りに行く（状況項目）。</summary>
     public event Action? DownloadModel;
