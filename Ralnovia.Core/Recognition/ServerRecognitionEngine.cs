@@ -155,7 +155,7 @@ public sealed class ServerRecognitionEngine : IRecognitionEngine, IRecognitionSe
                 if (state == "failed" && root.TryGetProperty("failure", out var failure) &&
                     failure.GetString() is "nothing_recognized" or "rewrite_failed")
                 {
-                        File.Delete(path);
+                    File.Delete(path);
                     Changed?.Invoke();
                     throw new RecognitionFailedException("Ralnovia Server could not recognize this recording.", "windows.flash.serverFailed");
                 }
